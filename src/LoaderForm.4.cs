@@ -305,7 +305,7 @@ namespace WelvaVel
             try { settings.Save(); } catch (Exception e) { MessageBox.Show(this, "Could not save the switches: " + e.Message); }
         }
 
-        sealed partial class Widgets
+        sealed partial class ag
         {
             public GlowButton gear;
             public Panel sidebar;

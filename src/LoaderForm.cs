@@ -147,7 +147,7 @@ namespace WelvaVel
                 // Sidebar entries are stacked 40 px apart from y = 150. For example, "About",
                 // index 7, sits at y = 430.
                 SidebarItem item = new SidebarItem(page) { Location = new Point(0, 150 + i * 40), Width = 224 };
-                item.Click += delegate { ShowPage(page); };
+                item.Click += delegate { ShowSettings(page, true); };
                 sidebar.Controls.Add(item);
                 pageItems[page] = item;
             }
