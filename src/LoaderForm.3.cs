@@ -126,7 +126,7 @@ namespace WelvaVel
                             Control control = form.Controls[i];
                             if (control.Visible)
                             {
-                                control.DrawToBitmap(bitmap, control.Bounds);
+                                DrawWhole(control, bitmap, control.Bounds);
                             }
                         }
                         bitmap.Save(args[1], ImageFormat.Png);
@@ -204,7 +204,7 @@ namespace WelvaVel
                             Control control = ports.Controls[i];
                             // Unlike the page snapshot, every control is drawn here, whether it is
                             // visible or not.
-                            control.DrawToBitmap(bitmap, control.Bounds);
+                            DrawWhole(control, bitmap, control.Bounds);
                         }
                         bitmap.Save(args[1], ImageFormat.Png);
                     }

@@ -167,6 +167,17 @@ namespace WelvaVel {
             status.Text = text;
         }
 
+        /// <summary>Draws the control and its visible children over it, for the snapshots: Mono's
+        /// DrawToBitmap draws the control alone, where Windows' draws its children too.</summary>
+        private static void DrawWhole(Control control, Bitmap bitmap, Rectangle bounds) {
+            control.DrawToBitmap(bitmap, bounds);
+            if (Type.GetType("Mono.Runtime") == null) return;
+            for (int i = control.Controls.Count - 1; i >= 0; i--) {
+                Control child = control.Controls[i];
+                if (child.Visible) DrawWhole(child, bitmap, new Rectangle(bounds.X + child.Left, bounds.Y + child.Top, child.Width, child.Height));
+            }
+        }
+
         /// <summary>Paints the window once it is shown, before the first timer tick.</summary>
         private void PaintStatic() { Refresh(); }
 

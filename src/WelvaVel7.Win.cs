@@ -252,14 +252,14 @@ internal static class SwitchWalker {
 
         //  A name is a C string, so it is NUL terminated.
         for (int i = 0; i + 5 < data.Length; i++) {
-            // Cheap first-byte test before the full prefix compare; "WELVAVEL" without the underscore
-            // also lets "RYGTSW1|" metadata records through.
-            if (data[i] != 'R' && data[i] != 'S')
+            // Cheap first-byte test before the full prefix compare; 'R' lets "RYGTSW1|" metadata
+            // records through.
+            if (data[i] != 'W' && data[i] != 'R' && data[i] != 'S')
                 continue;
             //  Only the start of a name counts, not a match inside a longer one.
             if (i > 0 && IsNameByte(data[i - 1]))
                 continue;
-            if (!StartsWith(data, i, "WELVAVEL") && !StartsWith(data, i, "SHADGT_"))
+            if (!StartsWith(data, i, "WELVAVEL") && !StartsWith(data, i, "SHADGT_") && !StartsWith(data, i, MetadataPrefix))
                 continue;
 
             int end = i;
