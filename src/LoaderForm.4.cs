@@ -26,7 +26,7 @@ namespace WelvaVel
             { string h; int p; string sk; if (OnlinePlay.ReadCode(code, out h, out p, out sk)) {
                 new System.Threading.Thread(delegate() {
                     int ms = OnlinePlay.Ping(h, p);
-                    if (ping.IsHandleCreated) ping.BeginInvoke(new Action(delegate() { ping.Text = ms < 0 ? "no answer" : ms + " ms"; }));
+                    if (IsHandleCreated) BeginInvoke(new Action(delegate() { ping.Text = ms < 0 ? "no answer" : ms + " ms"; }));
                 }) { IsBackground = true }.Start(); } }
             join.Click += delegate { joinCode.Text = code; Join(new Action(PlayWithServer)); };
             card.Controls.Add(n); card.Controls.Add(ping); card.Controls.Add(join);

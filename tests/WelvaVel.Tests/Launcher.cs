@@ -26,6 +26,8 @@ namespace WelvaVel.Tests
         public readonly List<string> Messages = new List<string>();
         /// <summary>The answer given to the next message boxes.</summary>
         public DialogResult Answer = DialogResult.OK;
+        /// <summary>Handles a dialog itself (filling it in, pressing its buttons) when it returns true.</summary>
+        public Func<Form, bool> Dialog;
         readonly System.Windows.Forms.Timer answering;
 
         public Launcher(bool clean = true)
@@ -73,6 +75,7 @@ namespace WelvaVel.Tests
             foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (open == Form || !open.Modal) continue;
+                if (Dialog != null && Dialog(open)) continue;
                 FieldInfo text = open.GetType().GetField("msgbox_text", Any);
                 Messages.Add(text != null ? (string)text.GetValue(open) : open.Text);
                 open.DialogResult = Answer;
