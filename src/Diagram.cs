@@ -159,7 +159,7 @@ namespace WelvaVel
 			Dark.PaintUnder(this, g);
 			g.SmoothingMode = SmoothingMode.AntiAlias;
 			g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-			using (Matrix m = View()) g.Transform = m;
+			using (Matrix m = View()) g.MultiplyTransform(m);   // onto the offset a parent drawing this one into a bitmap gave
 
 			// a quiet light pool behind the body, like a drop of light on black
 			using (GraphicsPath halo = new GraphicsPath())
@@ -287,7 +287,7 @@ namespace WelvaVel
 				m.Translate(r.X + r.Width / 2f, r.Y + r.Height / 2f);
 				m.Scale(s, s);
 				m.Translate(-(b.X + b.Width / 2f), -(b.Y + b.Height / 2f));
-				g.Transform = m;
+				g.MultiplyTransform(m);
 				using (SolidBrush br = new SolidBrush(SelectColor)) g.FillPath(br, part.Shape);
 				// Pen width is divided by s so the outline stays 1.5 pixels after scaling.
 				using (Pen p = new Pen(Color.FromArgb(150, 190, 255), 1.5f / s)) g.DrawPath(p, part.Shape);

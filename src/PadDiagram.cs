@@ -32,7 +32,7 @@ namespace WelvaVel
 				p.Anchor = new PointF(p.Chip.X < 350f ? p.Shape.GetBounds().Left : p.Shape.GetBounds().Right, p.Chip.Y);
 
 			// a DualShock 4 outline: a rounded body and a grip on each side
-			body = new GraphicsPath();
+			body = new GraphicsPath(FillMode.Winding);   // overlaps filled, not cut out
 			// The body is filled once as a whole, so the rounded body and both grips merge into a
 			// single outline.
 			body.AddPath(Rect(112f, 92f, 476f, 276f, 86f), false);
@@ -45,7 +45,7 @@ namespace WelvaVel
 				grip.AddBezier(x(170f), 446f, x(220f), 462f, x(258f), 400f, x(282f), 340f);
 				grip.AddLine(x(282f), 340f, x(250f), 200f);   // the cleft between the grips
 				grip.CloseFigure();
-				body.AddPath(grip, false);
+				if (!right) grip.Reverse(); body.AddPath(grip, false);   // turning the body's way, so Winding fills it
 			}
 
 			// D-pad and face parts carry explicit anchors at the edge nearest their chip, instead
@@ -90,7 +90,7 @@ namespace WelvaVel
 				g.FillEllipse(b, 341, 252, 18, 18);                            // PS face well
 		}
 
-		private static void Well(Graphics g, PointF c, float r)
+		protected static void Well(Graphics g, PointF c, float r)
 		{
 			using (GraphicsPath p = Circle(c.X, c.Y, r))
 			using (PathGradientBrush b = new PathGradientBrush(p))

@@ -348,7 +348,7 @@ namespace WelvaVel
     // -------- reading and writing the two ini files --------
 
     // "ACTION = rest" of a config line, with the comment cut off.
-    private static string ActionOf(string line, out string source)
+    internal static string ActionOf(string line, out string source)
     {
       source = null;
       string noBang = line;

@@ -25,7 +25,7 @@ namespace WelvaVel {
             p.Chip = new PointF(484, 112);
             p.Anchor = new PointF(C.X + 176, C.Y - 62);
 
-            using (GraphicsPath ring = new GraphicsPath()) {
+            { GraphicsPath ring = new GraphicsPath();   // the part keeps it: not disposed here
                 ring.AddEllipse(C.X - 160, C.Y - 160, 320, 320);
                 // A second ellipse in the same path leaves a hole under the default alternate
                 // fill, so only the band between radius 134 and 160 is filled and hit-tested.
