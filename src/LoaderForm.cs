@@ -73,7 +73,9 @@ namespace WelvaVel
             pictures = LoadBackgrounds();
             ResizeRedraw = true;
 
-            settingsView = new Panel { Dock = DockStyle.Fill, BackColor = Dark.Panel, Visible = false };
+            // Sized as the window from the start: while hidden it is not laid out, and at a panel's
+            // default size its pages would open with no width.
+            settingsView = new Panel { Dock = DockStyle.Fill, BackColor = Dark.Panel, Visible = false, Size = ClientSize };
             play = new GlowButton { Text = "Play", Size = new Size(236, 46), Font = Dark.Caps(11) };
             play.Click += delegate { PlayFromSwitch(); };
             GlowButton gear = new GlowButton { Text = "\uE713", Glyph = true, Size = new Size(46, 46), Font = new Font("Segoe MDL2 Assets", 13f) };
@@ -162,6 +164,7 @@ namespace WelvaVel
             update = AddRow(files, "Update (optional, if separate)", settings.Update);
             modules = AddRow(files, "System modules", settings.Modules);
             fonts = AddRow(files, "Fonts", settings.Fonts);
+            foreach (TextBox folder in new[] { game, update, modules, fonts }) folder.TextChanged += delegate { if (!loading && save != null) save(); };
 
             FlowLayoutPanel buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 16, 0, 0) };
             setup = new Button { Text = "Set up", AutoSize = true, Tag = "accent", Margin = new Padding(0, 0, 10, 0) };
@@ -566,6 +569,7 @@ namespace WelvaVel
                     && Hash1K(System.IO.Path.Combine(dlssDir, methodPairs[3].RendererRelative)) == DlssLibraryHash;
             };
             Func<bool> dlssgReady = delegate { return Hash1K(System.IO.Path.Combine(dlssDir, fgPairs[2].RendererRelative)) == DlssgLibraryHash; };
+            graphics = new ag { form = this, fsr3Installed = fsr3Installed, dlssDir = dlssDir, method = method, methodNote = methodNote, quality = quality, qualityNote = qualityNote, qualityScales = qualityScales, rcas = rcas, detail = detail, detailNote = detailNote, detailRow = detailRow, detailKnown = detailKnown, dlssStatus = dlssStatus, fg = fg, fgNote = fgNote, fgAdvice = fgAdvice, mult = mult, multRow = multRow, proDlssRefresh = proDlssRefresh, dlssReady = dlssReady, dlssgReady = dlssgReady };
             save = delegate
             {
                 int methodIndex = method.SelectedIndex;
@@ -620,6 +624,10 @@ namespace WelvaVel
                 WriteSetting("GPU", "race_fps_lock", fpsLock.SelectedIndex == 1 ? 60 : 30);
                 WriteSetting("GPU", "compile_mode", mode.SelectedIndex);
                 WriteSetting("GPU", "compile_batch_ms", batchValues[Math.Max(0, batch.SelectedIndex)]);
+                settings.Game = game.Text.Trim();
+                settings.Update = update.Text.Trim();
+                settings.Modules = modules.Text.Trim();
+                settings.Fonts = fonts.Text.Trim();
                 settings.StdoutLevel = LogFiles.Levels[Math.Max(0, logLevel.SelectedIndex)];
                 settings.ShowAdvanced = advancedShown.Checked;
                 settings.Save();
@@ -632,6 +640,7 @@ namespace WelvaVel
                 // generation list.
                 multRow.Visible = fg.SelectedIndex == 2;
                 proDlssRefresh();
+                graphics.om();
             };
             Action load = delegate
             {
@@ -650,6 +659,8 @@ namespace WelvaVel
                 loading = false;
             };
             Action refreshDlss = delegate { refresh(); };
+            graphics.has = graphics.oh;
+            graphics.refreshDlss = refreshDlss;
             lastMethod = -1;
             lastFg = -1;
             method.SelectedIndexChanged += delegate
@@ -684,6 +695,7 @@ namespace WelvaVel
                 }
             };
             mult.SelectedIndexChanged += delegate { if (!loading) save(); };
+            foreach (DarkComboBox list in new[] { method, quality, detail }) list.SelectedIndexChanged += delegate { if (!loading) refresh(); };
             load();
             // These are the starting values for the move-away-from-DLSS check.
             lastMethod = method.SelectedIndex;
