@@ -15,6 +15,8 @@ namespace WelvaVel {
         const string Aside = ".old";
 
         static string VersionFile(string root) { return Path.Combine(root, "version.txt"); }
+        /// <summary>The files the last update moved aside, one a line.</summary>
+        static string AsideList(string root) { return Path.Combine(root, "update" + Aside + ".txt"); }
 
         /// <summary>The installed version, or null when none is recorded.</summary>
         public static string InstalledVersion(string root) {
@@ -28,10 +30,14 @@ namespace WelvaVel {
         /// <summary>Removes the files an earlier update moved aside (one still in use stays for
         /// the next start).</summary>
         public static void CleanUp(string root) {
+            if (!File.Exists(AsideList(root))) return;
+            var left = new List<string>();
+            foreach (string file in File.ReadAllLines(AsideList(root))) {
+                try { File.Delete(file + Aside); } catch { left.Add(file); }
+            }
             try {
-                foreach (string file in Directory.GetFiles(root, "*" + Aside, SearchOption.AllDirectories)) {
-                    try { File.Delete(file); } catch { }
-                }
+                if (left.Count == 0) File.Delete(AsideList(root));
+                else File.WriteAllLines(AsideList(root), left);
             }
             catch { }
         }
@@ -90,6 +96,7 @@ namespace WelvaVel {
                         entry.ExtractToFile(target);
                     }
                 }
+                File.AppendAllLines(AsideList(root), moved);
                 File.WriteAllText(VersionFile(root), version);
             }
             catch {
