@@ -30,8 +30,9 @@ namespace WelvaVel {
 
         static string Archive(string name) { return name.StartsWith("nvngx_") ? DlssArchive : StreamlineArchive; }
 
-        static string Sha256(byte[] data) {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        /// <summary>SHA-256 of the first count bytes (all of them by default), in lower-case hex.</summary>
+        internal static string Sha256(byte[] data, int count = -1) {
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data, 0, count < 0 ? data.Length : count)).Replace("-", "").ToLowerInvariant();
         }
 
         /// <summary>Installs the files into dir (the dlss folder; nvngx_dlss.dll also beside the

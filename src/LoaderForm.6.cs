@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -47,10 +46,10 @@ namespace WelvaVel {
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern bool EnumDisplaySettings(string deviceName, int modeNum, ref DevMode mode);
 
-        /// <summary>A choice of the Graphics page and the library file it needs beside the
-        /// renderer (null when it needs none).</summary>
+        /// <summary>A choice of the Graphics page (as methodKeys/fgKeys list them, in the same
+        /// order) and the library file it needs beside the renderer (null when it needs none).</summary>
         private sealed class Pair {
-            public string Key, Label, RendererRelative;
+            public string RendererRelative;
         }
 
         private static readonly string[] methodKeys = { "off", "fsr1", "fsr3", "dlss" };
@@ -58,15 +57,14 @@ namespace WelvaVel {
         private static readonly string[] fgKeys = { "off", "fsr3", "dlssg" };
         private static readonly string[] fgLabels = { "Off", "AMD FSR 3.1 (any GPU)", "NVIDIA DLSS (RTX 40+)" };
         private static readonly Pair[] methodPairs = {
-            new Pair { Key = "off", Label = "Off" },
-            new Pair { Key = "fsr1", Label = "AMD FSR 1" },
-            new Pair { Key = "fsr3", Label = "AMD FSR 3.1", RendererRelative = "amd_fidelityfx_vk.dll" },
-            new Pair { Key = "dlss", Label = "NVIDIA DLSS", RendererRelative = "nvngx_dlss.dll" },
+            new Pair(), new Pair(),
+            new Pair { RendererRelative = "amd_fidelityfx_vk.dll" },
+            new Pair { RendererRelative = "nvngx_dlss.dll" },
         };
         private static readonly Pair[] fgPairs = {
-            new Pair { Key = "off", Label = "Off" },
-            new Pair { Key = "fsr3", Label = "AMD FSR 3.1 (any GPU)", RendererRelative = "amd_fidelityfx_vk.dll" },
-            new Pair { Key = "dlssg", Label = "NVIDIA DLSS (RTX 40+)", RendererRelative = "nvngx_dlssg.dll" },
+            new Pair(),
+            new Pair { RendererRelative = "amd_fidelityfx_vk.dll" },
+            new Pair { RendererRelative = "nvngx_dlssg.dll" },
         };
 
         // Pins NVIDIA's nvngx_dlss.dll 310.9.16 (Hash1K). Its value is not known on this machine,
@@ -77,18 +75,19 @@ namespace WelvaVel {
         private const string DlssgLibraryHash = "";
 
         /// <summary>The game's config; empty when there is none yet.</summary>
-        private Dictionary<string, object> LoadConfig() {
-            if (!File.Exists(ConfigPath)) return new Dictionary<string, object>();
-            return new JavaScriptSerializer().DeserializeObject(File.ReadAllText(ConfigPath)) as Dictionary<string, object>
+        private Dictionary<string, object> LoadConfig() { return LoadConfig(ConfigPath); }
+
+        private static Dictionary<string, object> LoadConfig(string path) {
+            if (!File.Exists(path)) return new Dictionary<string, object>();
+            return new JavaScriptSerializer().DeserializeObject(File.ReadAllText(path)) as Dictionary<string, object>
                 ?? new Dictionary<string, object>();
         }
 
         /// <summary>The raw GPU value of the config under root, or null.</summary>
         private static object GpuSetting(string root, string key) {
             try {
-                var config = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(root, "user", "custom_configs", "CUSA03220.json"))) as Dictionary<string, object>;
                 object section, value;
-                var gpu = config != null && config.TryGetValue("GPU", out section) ? section as Dictionary<string, object> : null;
+                var gpu = LoadConfig(Path.Combine(root, "user", "custom_configs", "CUSA03220.json")).TryGetValue("GPU", out section) ? section as Dictionary<string, object> : null;
                 return gpu != null && gpu.TryGetValue(key, out value) ? value : null;
             } catch { return null; }
         }
@@ -153,7 +152,7 @@ namespace WelvaVel {
                 byte[] head = new byte[1024];
                 int read;
                 using (var stream = File.OpenRead(path)) read = stream.Read(head, 0, head.Length);
-                using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(head, 0, read)).Replace("-", "").ToLowerInvariant();
+                return DlssDownload.Sha256(head, read);
             } catch { return null; }
         }
 
