@@ -29,6 +29,8 @@ namespace WelvaVel
                     if (IsHandleCreated) BeginInvoke(new Action(delegate() { ping.Text = ms < 0 ? "no answer" : ms + " ms"; }));
                 }) { IsBackground = true }.Start(); } }
             join.Click += delegate { joinCode.Text = code; Join(new Action(PlayWithServer)); };
+            card.ColumnCount = 3; // name, ping and Join on one line
+            card.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); card.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             card.Controls.Add(n); card.Controls.Add(ping); card.Controls.Add(join);
             return card;
         }

@@ -226,18 +226,29 @@ namespace WelvaVel {
             return true;
         }
 
-        // The server at the typed address, or else the servers on this PC's own addresses: each
-        // as an invite code and a name. Only this PC is asked, so no traffic goes to other machines.
+        // The server at the typed address, or else the servers on this PC's own addresses, on
+        // 127.0.0.1 and on every other host of each local network (its /24: x.y.z.1 to 254), all
+        // asked at once (each only once its port answers): each as an invite code and a name, one
+        // per token.
         public static List<KeyValuePair<string, string>> FindServers(string address) {
             var found = new List<KeyValuePair<string, string>>();
             var tokens = new HashSet<string>();
-            foreach (string place in address != null ? new[] { address } : LocalAddresses().Select(a => a.Key).Concat(new[] { "127.0.0.1" })) {
-                try {
-                    var info = Get("http://" + place + ":7890/welvavel/info", 3000);
-                    if (tokens.Add(Text(info, "token")))
-                        found.Add(new KeyValuePair<string, string>(MakeCode(IPAddress.Parse(place), 7890, Text(info, "token")), Text(info, "name") + " at " + place));
-                } catch (Exception) { }
-            }
+            var own = address != null ? new List<string>() : LocalAddresses().Select(a => a.Key).ToList();
+            var places = address != null ? new List<string> { address } : own.Concat(new[] { "127.0.0.1" }).ToList();
+            foreach (string mine in own)
+                for (int host = 1; host < 255; host++) {
+                    string other = mine.Substring(0, mine.LastIndexOf('.') + 1) + host;
+                    if (!places.Contains(other)) places.Add(other);
+                }
+            var infos = new Dictionary<string, object>[places.Count];
+            var asks = places.Select((place, i) => new Thread(delegate() {
+                try { if (PortOpen(place, 7890)) infos[i] = Get("http://" + place + ":7890/welvavel/info", 3000); } catch (Exception) { }
+            }) { IsBackground = true }).ToList();
+            asks.ForEach(t => t.Start());
+            asks.ForEach(t => t.Join());
+            for (int i = 0; i < places.Count; i++)
+                if (infos[i] != null && tokens.Add(Text(infos[i], "token")))
+                    found.Add(new KeyValuePair<string, string>(MakeCode(IPAddress.Parse(places[i]), 7890, Text(infos[i], "token")), Text(infos[i], "name") + " at " + places[i]));
             return found;
         }
 

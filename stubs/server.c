@@ -18,6 +18,7 @@
 #include <errno.h>
 #include <netinet/in.h>
 #include <poll.h>
+#include <signal.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -124,6 +125,7 @@ int main(int argc, char **argv) {
 		else if (!strcmp(argv[i], "--require-pass")) require_pass = 1;
 		else if ((!strcmp(argv[i], "--shadnet") || !strcmp(argv[i], "--gt7-eboot")) && i + 1 < argc) i++;
 	}
+	signal(SIGPIPE, SIG_IGN); /* a client that only checks the port hangs up before the reply */
 	mkdir(data, 0755);
 	int listener = socket(AF_INET, SOCK_STREAM, 0), on = 1;
 	setsockopt(listener, SOL_SOCKET, SO_REUSEADDR, &on, sizeof on);

@@ -24,13 +24,17 @@ namespace WelvaVel.Tests
             return new Launcher(false);
         }
 
-        /// <summary>A friend's server on this PC (the stand-in), answering on port 7890.</summary>
-        static Process Friend(string token, string list = null)
+        /// <summary>The other PC of stubs/run's pretend home network (the namespace WELVAVEL_HOME_PC).</summary>
+        const string OtherPc = "10.219.7.2";
+
+        /// <summary>A friend's server (the stand-in) on this PC or on the other PC, answering on port 7890.</summary>
+        static Process Friend(string token, string list = null, bool otherPc = false)
         {
-            string data = Path.Combine(Path.GetTempPath(), "friend-" + token);
-            var server = Process.Start(new ProcessStartInfo(Path.Combine(Launcher.Root, "server", "WelvaVelServer.exe"),
-                "--data \"" + data + "\" --invite " + token + " --require-pass" + (list != null ? " --list " + list : "")) { UseShellExecute = false });
-            Assert.True(OnlinePlay.WaitForPort(7890, 10));
+            string data = Path.Combine(Path.GetTempPath(), "friend-" + token), exe = Path.Combine(Launcher.Root, "server", "WelvaVelServer.exe");
+            string args = "--data \"" + data + "\" --invite " + token + " --require-pass" + (list != null ? " --list " + list : "");
+            var server = Process.Start(otherPc ? new ProcessStartInfo("ip", "netns exec " + Environment.GetEnvironmentVariable("WELVAVEL_HOME_PC") + " \"" + exe + "\" " + args) { UseShellExecute = false }
+                                               : new ProcessStartInfo(exe, args) { UseShellExecute = false });
+            Assert.True(otherPc ? Launcher.WaitFor(() => OnlinePlay.PortOpen(OtherPc, 7890)) : OnlinePlay.WaitForPort(7890, 10));
             return server;
         }
 
@@ -164,8 +168,12 @@ namespace WelvaVel.Tests
         [Fact]
         public void FindServersByAddressOnThisNetworkAndPublicly()
         {
-            string id = NewId(), friendName = NewId();
-            Process friend = Friend("210987654321", friendName);
+            string id = NewId(), friendName = NewId(), neighbour = NewId();
+            // With no server anywhere nothing is found, and the whole home network is asked at once.
+            var watch = Stopwatch.StartNew();
+            Assert.Empty(OnlinePlay.FindServers(null));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 8000);
+            Process friend = Friend("210987654321", friendName), other = Friend("321098765432", neighbour, true);
             try
             {
                 using (var l = SignedIn(id))
@@ -179,12 +187,16 @@ namespace WelvaVel.Tests
 
                     Type(l, "serverAddress", "");
                     l.Click("Find servers", "Online");
-                    Assert.True(Launcher.WaitFor(() => rows().Any(t => t.StartsWith(friendName + " at ")) && Status(l).EndsWith("found.")));
-                    l.All(l.Get<FlowLayoutPanel>("serverList")).OfType<Button>().First(b => b.Text == "Join").PerformClick();
-                    Assert.True(Launcher.WaitFor(() => l.Get<Label>("joinState").Text.StartsWith("Joined")), l.Get<Label>("joinState").Text);
+                    Assert.True(Launcher.WaitFor(() => rows().Any(t => t.StartsWith(friendName + " at ")) && rows().Contains(neighbour + " at " + OtherPc)), string.Join("|", rows()));
+                    // Name, ping and Join on one line inside the row.
+                    Control row = l.All(l.Get<FlowLayoutPanel>("serverList")).First(c => c.Text == neighbour + " at " + OtherPc).Parent;
+                    Button join = row.Controls.OfType<Button>().Single();
+                    foreach (Control part in row.Controls) Assert.True(row.ClientRectangle.Contains(part.Bounds) && part.Top + part.Height / 2 == join.Top + join.Height / 2, part.Text + " " + part.Bounds);
+                    join.PerformClick();
+                    Assert.True(Launcher.WaitFor(() => l.Get<Label>("joinState").Text.StartsWith("Joined " + OtherPc)), l.Get<Label>("joinState").Text);
                 }
             }
-            finally { Stop(friend); }
+            finally { Stop(friend); Stop(other); }
         }
 
         [Fact]
