@@ -690,6 +690,9 @@ namespace WelvaVel
                     new Thread(() =>
                     {
                         int ms = OnlinePlay.Ping(server.Substring(0, colon), port);
+                        // At start RefreshOnline runs while the window is built: the result waits for its handle.
+                        while (!IsHandleCreated && !IsDisposed) Thread.Sleep(50);
+                        if (IsDisposed) return;
                         BeginInvoke(new Action(() =>
                         {
                             // The ping result is appended only if the text has not changed since

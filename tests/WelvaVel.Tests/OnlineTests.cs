@@ -200,6 +200,28 @@ namespace WelvaVel.Tests
         }
 
         [Fact]
+        public void StartPingsAJoinedServerOnAnotherPc()
+        {
+            // The ping starts while the window is built (issue 14): it must not end the start, refused or answered.
+            foreach (bool answering in new[] { false, true })
+            {
+                Launcher.Clean();
+                OnlinePlay.WriteIni(Launcher.Root, new Dictionary<string, string> { { "online", "1" }, { "online_id", "racer7" }, { "online_server", OtherPc + ":7890" } });
+                Process other = answering ? Friend("432109876543", null, true) : null;
+                try
+                {
+                    using (var l = new Launcher(false))
+                    {
+                        Label state = l.Get<Label>("onlineState");
+                        Assert.True(Launcher.WaitFor(() => state.Text.Contains(" Ping: ")), state.Text);
+                        Assert.Matches("^Online as racer7 on the server at " + OtherPc + ":7890\\. Ping: " + (answering ? "[0-9]+ ms" : "no answer") + "\\.$", state.Text);
+                    }
+                }
+                finally { if (other != null) Stop(other); }
+            }
+        }
+
+        [Fact]
         public void FindMyInternetAddress()
         {
             using (var l = new Launcher())
