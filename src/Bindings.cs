@@ -56,7 +56,7 @@ namespace WelvaVel {
         };
         // Every key InputNames.FromKeys can name, so each one that can be pressed can be picked.
         public static readonly string[] Keys = Enumerable.Range('a', 26).Concat(Enumerable.Range('0', 10)).Select(c => ((char)c).ToString())
-            .Concat(Enumerable.Range(0, 10).Select(n => "kp" + n)).Concat(Enumerable.Range(1, 7).Select(n => "f" + n))
+            .Concat(Enumerable.Range(0, 10).Select(n => "kp" + n)).Concat(Enumerable.Range(1, 12).Select(n => "f" + n))
             .Concat(("space enter backspace tab capslock lshift rshift lctrl rctrl lalt ralt up down left right insert delete home end pgup pgdown "
                 + "grave minus equals lbracket rbracket backslash semicolon apostrophe comma period slash kpperiod kpslash").Split(' '))
             .ToArray();

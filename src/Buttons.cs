@@ -210,8 +210,8 @@ namespace WelvaVel
             if (k >= Keys.A && k <= Keys.Z) return ((char)('a' + (k - Keys.A))).ToString();
             if (k >= Keys.D0 && k <= Keys.D9) return ((char)('0' + (k - Keys.D0))).ToString();
             if (k >= Keys.NumPad0 && k <= Keys.NumPad9) return "kp" + (char)('0' + (k - Keys.NumPad0));
-            // Only F1 to F7 get a token. F8 and above fall through to the switch and return null.
-            if (k >= Keys.F1 && k <= Keys.F7) return "f" + (1 + (k - Keys.F1));
+            // F1 to F12 get a token. F13 and above fall through to the switch and return null.
+            if (k >= Keys.F1 && k <= Keys.F12) return "f" + (1 + (k - Keys.F1));
             switch (k)
             {
                 case Keys.Space: return "space";

@@ -379,6 +379,13 @@ namespace WelvaVel
             Capture = false;
         }
 
+        // Capture lost without a mouse-up (another window or a dialog took it) ends the drag too.
+        protected override void OnMouseCaptureChanged(EventArgs e)
+        {
+            base.OnMouseCaptureChanged(e);
+            if (!Capture) dragging = false;
+        }
+
         // The arrow keys are claimed as input so they change the value instead of moving focus.
         protected override bool IsInputKey(Keys keyData)
         {

@@ -295,6 +295,7 @@ namespace WelvaVel
 			// Restores the caller's transform; parts in the rotated group are drawn here without
 			// their rotation.
 			g.Transform = save;
+			save.Dispose();
 		}
 	}
 }

@@ -131,6 +131,7 @@ namespace WelvaVel
                         g.SetClip(p, System.Drawing.Drawing2D.CombineMode.Intersect);
                         g.FillRectangle(glint, sweep);
                         g.Clip = prior;
+                        prior.Dispose();
                     }
                 }
 

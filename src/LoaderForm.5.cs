@@ -590,7 +590,9 @@ namespace WelvaVel
                 {
                     // shadNet is only started when none runs from its folder. A leftover
                     // worlds.cfg.running is deleted before the start.
-                    if (Running("shadnet", sd.ShadNetFolder).Length == 0)
+                    Process[] shadnet = Running("shadnet", sd.ShadNetFolder);
+                    foreach (Process p in shadnet) p.Dispose();
+                    if (shadnet.Length == 0)
                     {
                         sd.EnsureShadNetKeys();
                         string leftover = Path.Combine(sd.ShadNetFolder, "worlds.cfg.running");
@@ -599,7 +601,7 @@ namespace WelvaVel
                         {
                             WorkingDirectory = sd.ShadNetFolder,
                             WindowStyle = ProcessWindowStyle.Minimized
-                        });
+                        }).Dispose();
                     }
                     // Waits up to 20 (seconds, going by the timeout messages) for shadNet's port.
                     // A shadNet that is already running must also answer there.
@@ -610,6 +612,7 @@ namespace WelvaVel
                     foreach (Process old in Running("WelvaVelServer", sd.ServerFolder))
                     {
                         try { old.Kill(); old.WaitForExit(3000); } catch (Exception) { }
+                        old.Dispose();
                     }
                     string eboot = sd.GameFile("eboot.bin");
                     ProcessStartInfo serverInfo = new ProcessStartInfo(serverExe,
@@ -619,7 +622,7 @@ namespace WelvaVel
                             + (eboot != null ? " --gt7-eboot \"" + eboot + "\"" : ""));
                     serverInfo.WorkingDirectory = sd.ServerFolder;
                     serverInfo.WindowStyle = ProcessWindowStyle.Minimized;
-                    Process.Start(serverInfo);
+                    Process.Start(serverInfo).Dispose();
                     if (!OnlinePlay.WaitForPort(7890, 15))
                         throw new InvalidOperationException("WelvaVelServer did not start (see its window).");
                     // The account's own password is saved, so a returning player keeps

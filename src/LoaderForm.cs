@@ -383,12 +383,13 @@ namespace WelvaVel
             bool proApplying = false;
             Action proDropUnshownDlss = delegate
             {
-                // Puts the DLSS frame generation entry back directly after "Off" (at position 1,
-                // or at the end if the list is shorter) when proDlssRefresh had removed it.
+                // Puts the DLSS frame generation entry back at its place in fgLabels (after FSR 3.1,
+                // or at the end if the list is shorter) when proDlssRefresh had removed it, so the
+                // indexes save reads stay the same.
                 if (!fg.Items.Contains("NVIDIA DLSS (RTX 40+)"))
                 {
                     int index = Array.IndexOf(fgKeys, "dlssg");
-                    if (index >= 0) fg.Items.Insert(Math.Min(1, fg.Items.Count), fgLabels[index]);
+                    if (index >= 0) fg.Items.Insert(Math.Min(index, fg.Items.Count), fgLabels[index]);
                 }
                 if (!method.Items.Contains("NVIDIA DLSS"))
                 {
@@ -422,7 +423,7 @@ namespace WelvaVel
                 }
                 // Removing the selected item leaves no selection, so the list falls back to "Off".
                 if (fg.SelectedIndex < 0) fg.SelectedIndex = 0;
-                methodProWarning.Visible = pro && method.Text == "NVIDIA DLSS";
+                methodProWarning.Visible = proDlssWarning.Visible = pro && method.Text == "NVIDIA DLSS";
                 fgAdvice.Visible = fg.Text == "NVIDIA DLSS (RTX 40+)";
             };
             Action proRefresh = delegate
@@ -507,15 +508,6 @@ namespace WelvaVel
             {
                 int index = proMode.SelectedIndex;
                 if (index < 0 || index >= proKeys.Length || proKeys[index] == "custom") return;
-                // Choosing the 1080p preset turns HDR output off. The loading flag keeps the
-                // handlers here from saving during the change; the save at the end of this handler
-                // writes the new state.
-                if (proKeys[index] == "1080p" && HdrAllowed())
-                {
-                    loading = true;
-                    hdrOutput.Checked = false;
-                    loading = false;
-                }
                 if (proKeys[index] == "1080p" || proKeys[index] == "4k")
                 {
                     // The 1080p and 4K presets need DataPS4PRO.cpk from Set up. Without it the
@@ -548,6 +540,15 @@ namespace WelvaVel
                         }
                         proFilesWarned = true;
                     }
+                }
+                // The 1080p preset, once accepted, turns HDR output off. The loading flag keeps the
+                // handlers here from saving during the change; the save at the end of this handler
+                // writes the new state.
+                if (proKeys[index] == "1080p" && HdrAllowed())
+                {
+                    loading = true;
+                    hdrOutput.Checked = false;
+                    loading = false;
                 }
                 lastPro = index;
                 proApply();
@@ -596,6 +597,7 @@ namespace WelvaVel
                 WriteSetting("GPU", "hdr_display_peak_nits", hdrPeakShown == 0 ? 0.0 : Math.Max(300, hdrPeakShown));
                 WriteSetting("GPU", "hdr_paper_white_nits", (int)hdrWhite.Value);
                 WriteSetting("GPU", "fsr3_interpolation", generationIndex == 1);
+                WriteSetting("GPU", "dlssg_enabled", dlssg);
                 WriteSetting("GPU", "dlssg_frames", mult.SelectedIndex + 1);
                 WriteSetting("GPU", "fsr3_upscaling", fsr3);
                 // DLSS frame generation also sets dlss_upscaling, so that flag alone does not mean
@@ -648,10 +650,10 @@ namespace WelvaVel
                 bool fsr3 = ReadSetting("GPU", "fsr3_upscaling", false);
                 bool dlss = ReadSetting("GPU", "dlss_upscaling", false);
                 // If several flags are true, FSR 3.1 wins over FSR 1, and FSR 1 wins over DLSS.
-                method.SelectedIndex = fsr3 ? 2 : fsr1 ? 1 : dlss ? 3 : 0;
-                // Only fsr3_interpolation is read back. Any other saved frame generation shows as
-                // "Off" when the window opens.
-                fg.SelectedIndex = ReadSetting("GPU", "fsr3_interpolation", false) ? 1 : 0;
+                // DLSS frame generation also sets dlss_upscaling, so DLSS is the method only where
+                // save turned register_render_scaling off.
+                method.SelectedIndex = fsr3 ? 2 : fsr1 ? 1 : dlss && !ReadSetting("GPU", "register_render_scaling", true) ? 3 : 0;
+                fg.SelectedIndex = ReadSetting("GPU", "fsr3_interpolation", false) ? 1 : ReadSetting("GPU", "dlssg_enabled", false) ? 2 : 0;
                 game.Text = settings.Game;
                 update.Text = settings.Update;
                 modules.Text = settings.Modules;

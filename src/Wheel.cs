@@ -134,6 +134,7 @@ namespace WelvaVel
       // Kill can fail if the process exits in between; that is ignored because the result is the
       // same.
       try { if (probe != null && !probe.HasExited) probe.Kill(); } catch {}
+      if (probe != null) probe.Dispose();
       probe = null;
       // Clearing the devices also ends any detection in progress, since there is nothing left to
       // compare against.

@@ -91,6 +91,9 @@ namespace WelvaVel.Tests
                 Key(page, Keys.Escape);
                 Key(page, Keys.Z);
                 Assert.Equal("kp2", bindings.KeyOf("cross", 0));
+                Rebind(page);
+                Key(page, Keys.F10);
+                Assert.Equal("f10", new Bindings(Launcher.Root).KeyOf("cross", 0));
                 Slot(page, 1).Second.SelectedIndex = 1 + Array.IndexOf(Bindings.Keys, "x");
                 Assert.Equal("x", bindings.KeyOf("cross", 1));
 

@@ -15,6 +15,7 @@ namespace WelvaVel.Tests
     {
         static readonly string Dlss = Path.Combine(Launcher.Root, "dlss");
         static readonly string RendererCopy = Path.Combine(Launcher.Root, "libs", "nvngx_dlss.dll");
+        static readonly string Config = Path.Combine(Launcher.Root, "user", "custom_configs", "CUSA03220.json");
         readonly string picked = Path.Combine(Path.GetTempPath(), "welvavel-dlss-pick");
 
         public void Dispose()
@@ -77,6 +78,45 @@ namespace WelvaVel.Tests
                 Part<ComboBox>(l, "quality").SelectedIndex = 2;
                 Assert.Equal(3, Notes(l, "detail", "detailNote").Distinct().Count());
                 Assert.True(Part<Label>(l, "detailNote").Visible);
+            }
+        }
+
+        /// <summary>Opens the window on this config's GPU section.</summary>
+        static Launcher OpenWith(string gpu)
+        {
+            Launcher.Clean();
+            Directory.CreateDirectory(Path.GetDirectoryName(Config));
+            File.WriteAllText(Config, "{\"GPU\":{" + gpu + "}}");
+            var l = new Launcher(false);
+            l.Form.ShowSettings("Graphics", false);
+            return l;
+        }
+
+        [Fact]
+        public void SavedDlssFrameGenerationComesBackWithoutDlssUpscaling()
+        {
+            // as save writes DLSS frame generation with no upscaling, NVIDIA's files in place
+            using (var l = OpenWith("\"dlss_upscaling\":true,\"register_render_scaling\":true,\"fsr3_interpolation\":false,\"dlssg_enabled\":true"))
+            {
+                Assert.Equal("Off", Part<ComboBox>(l, "method").Text);
+                Assert.Equal("NVIDIA DLSS (RTX 40+)", Part<ComboBox>(l, "fg").Text);
+            }
+        }
+
+        [Fact]
+        public void ProModeRefusedKeepsHdrAndTheCheckerboardBesideDlssWarnsInItsSection()
+        {
+            using (var l = OpenWith("\"hdr_allowed\":true"))
+            {
+                // the 1080p TV preset before Set up made the PS4 Pro files
+                l.All(l.Get<Dictionary<string, Panel>>("pages")["Graphics"]).OfType<ComboBox>().First(c => c.Items.Contains("PS4 Pro, 1080p TV")).SelectedIndex = 2;
+                Assert.Contains("run Set up first", Assert.Single(l.Messages));
+                Assert.True(l.Find<ToggleRow>("HDR output", "Graphics").Checked);
+                Assert.True((bool)l.Call("ReadSetting", "GPU", "hdr_allowed", false));
+
+                Part<ComboBox>(l, "method").SelectedIndex = 3;
+                l.Find<ToggleRow>("3200 x 1800 with the game's own checkerboard and its 4K interface", "Graphics").Checked = true;
+                Assert.True(l.All().OfType<Label>().First(t => t.Text.StartsWith("The 3200 x 1800 picture and NVIDIA DLSS")).Visible);
             }
         }
 
