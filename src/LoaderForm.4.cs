@@ -23,7 +23,7 @@ namespace WelvaVel
                                   Font = new System.Drawing.Font("Segoe UI Semibold", 10.0f) };
             Button join = new Button { Text = "Join", Tag = "accent", Dock = DockStyle.Right, Width = 96 };
             Label ping = new Label { Text = "...", Dock = DockStyle.Right, Width = 90, TextAlign = ContentAlignment.MiddleRight, ForeColor = Dark.DimText };
-            { string h; int p; string sk; if (OnlinePlay.ReadCode(code, out h, out p, out sk)) {
+            { string h; int p; string token; if (OnlinePlay.ReadCode(code, out h, out p, out token)) {
                 new System.Threading.Thread(delegate() {
                     int ms = OnlinePlay.Ping(h, p);
                     if (IsHandleCreated) BeginInvoke(new Action(delegate() { ping.Text = ms < 0 ? "no answer" : ms + " ms"; }));
@@ -274,9 +274,9 @@ namespace WelvaVel
             if (!busy) RefreshState();
         }
 
-        void Control_Click(object sender, EventArgs e) { this.ShowHome(true); }
-        void Control_Click2(object sender, EventArgs e) { StartSetup(); }
-        void Control_Click3(object sender, EventArgs e) { OpenFolder(); }
+        void back_Click(object sender, EventArgs e) { this.ShowHome(true); }
+        void setup_Click(object sender, EventArgs e) { StartSetup(); }
+        void folderButton_Click(object sender, EventArgs e) { OpenFolder(); }
 
         // A label, then a dropdown, on one line.
         static FlowLayoutPanel Row(string text, DarkComboBox combo, Label note)
@@ -307,7 +307,7 @@ namespace WelvaVel
             try { settings.Save(); } catch (Exception e) { MessageBox.Show(this, "Could not save the switches: " + e.Message); }
         }
 
-        sealed partial class ag
+        sealed partial class Widgets
         {
             public GlowButton gear;
             public Panel sidebar;

@@ -34,14 +34,14 @@ namespace WelvaVel
             public uint PanningWidth, PanningHeight;
         }
 
-        private sealed partial class ag
+        private sealed partial class Widgets
         {
             /// <summary>
             /// Maps the ticked boxes to a mode index: 0 when none is ticked, 1 when only the first
             /// is, 2 when all but the first are, 3 when all are, and 4 for any other mix. Box 0 is
             /// counted apart from the rest, so with four boxes, ticking boxes 1 to 3 only gives 2.
             /// </summary>
-            public int of()
+            public int ModeOfProBoxes()
             {
                 int many = 0;
                 for (int i = 1; i < proBoxes.Length; i++)
@@ -56,7 +56,7 @@ namespace WelvaVel
                 return 4; // a mixed set
             }
 
-            public void og(object param0, EventArgs param1)
+            public void ProModeChanged(object sender, EventArgs e)
             {
                 int index = proMode.SelectedIndex;
                 // Modes 1 and 3 draw the 3200 x 1800 picture, which clashes with DLSS (method 3).
@@ -65,7 +65,7 @@ namespace WelvaVel
                 if (!proReverting && (index == 1 || index == 3) && method.SelectedIndex == 3
                     && !proBoxes[0].Checked)
                 {
-                    MessageBox.Show(ns,
+                    MessageBox.Show(form,
                         "This mode draws the 3200 x 1800 picture, which cannot be used with NVIDIA DLSS: the game already rebuilds that picture itself. Pick another upscaling method first.");
                     // Setting SelectedIndex fires this handler again; the flag lets that nested
                     // call skip the check and fall through to save lastPro.
@@ -81,18 +81,18 @@ namespace WelvaVel
                     proDropUnshownDlss();
                 // Math.Max keeps a cleared selection (-1) from indexing the array; it reads the
                 // key for entry 0 instead.
-                try { ns.WriteSetting("GPU", "ps4_pro_mode", proKeys[Math.Max(0, proMode.SelectedIndex)]); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "ps4_pro_mode", proKeys[Math.Max(0, proMode.SelectedIndex)]); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
                 proApply();
                 proRefresh();
             }
 
-            public bool oh(string name)
+            public bool HasDlssFile(string name)
             {
                 return File.Exists(Path.Combine(dlssDir, name));
             }
 
-            public bool oi()
+            public bool DlssFilesPresent()
             {
                 // Upscaling needs nvngx_dlss.dll plus either the full Streamline set (interposer,
                 // common, dlss) or welvaVel_dlss.dll on its own.
@@ -100,7 +100,7 @@ namespace WelvaVel
                     && (has("sl.interposer.dll") && has("sl.common.dll") && has("sl.dlss.dll") || has("welvaVel_dlss.dll"));
             }
 
-            public bool oj()
+            public bool DlssgFilesPresent()
             {
                 // Frame generation has no fallback: it always needs Streamline's interposer and
                 // common files plus both frame generation files.
@@ -108,7 +108,7 @@ namespace WelvaVel
                     && has("sl.dlss_g.dll") && has("nvngx_dlssg.dll");
             }
 
-            public void ol()
+            public void SaveUpscaling()
             {
                 // While the stored choices are being loaded, the SelectedIndex changes fire
                 // handlers that would otherwise write the half-loaded state back.
@@ -119,24 +119,24 @@ namespace WelvaVel
                     // Method indexes: 0 none, 1 FSR 1, 2 FSR 3.1, 3 DLSS. fsr3_enabled is only
                     // written while an FSR method is chosen, so switching to DLSS or none keeps
                     // the last FSR version.
-                    ns.WriteSetting("GPU", "fsr_enabled", index == 1 || index == 2);
-                    if (index == 1 || index == 2) ns.WriteSetting("GPU", "fsr3_enabled", index == 2);
-                    ns.WriteSetting("GPU", "dlss_enabled", index == 3);
-                    ns.WriteSetting("GPU", "upscale_quality", qualityKeys[Math.Max(0, quality.SelectedIndex)]);
-                    ns.WriteSetting("GPU", "framegen_enabled", fg.SelectedIndex == 1);
-                    ns.WriteSetting("GPU", "dlssg_enabled", fg.SelectedIndex == 2);
+                    form.WriteSetting("GPU", "fsr_enabled", index == 1 || index == 2);
+                    if (index == 1 || index == 2) form.WriteSetting("GPU", "fsr3_enabled", index == 2);
+                    form.WriteSetting("GPU", "dlss_enabled", index == 3);
+                    form.WriteSetting("GPU", "upscale_quality", qualityKeys[Math.Max(0, quality.SelectedIndex)]);
+                    form.WriteSetting("GPU", "framegen_enabled", fg.SelectedIndex == 1);
+                    form.WriteSetting("GPU", "dlssg_enabled", fg.SelectedIndex == 2);
                     // The multiplier list starts at index 0 for one generated frame, so index 0 is
                     // stored as 1 and is only written when DLSS frame generation is on.
-                    if (fg.SelectedIndex == 2) ns.WriteSetting("GPU", "dlssg_frames", mult.SelectedIndex + 1);
+                    if (fg.SelectedIndex == 2) form.WriteSetting("GPU", "dlssg_frames", mult.SelectedIndex + 1);
                 }
                 catch (Exception exception)
                 {
                     // Without this the write would die unseen in the event handler.
-                    MessageBox.Show(ns, "Could not save the setting: " + exception.Message);
+                    MessageBox.Show(form, "Could not save the setting: " + exception.Message);
                 }
             }
 
-            public void om()
+            public void RefreshNotes()
             {
                 bool dlss = dlssReady();
                 bool dlssg = dlssgReady();
@@ -226,37 +226,37 @@ namespace WelvaVel
                 proDlssRefresh();
             }
 
-            public void oo()
+            public void LoadUpscaling()
             {
                 loading = true;
                 // A stored choice is only restored when its files are still there; otherwise the
                 // list falls back to FSR or to none, without telling the user.
-                bool chosenDlss = ns.ReadSetting("GPU", "dlss_enabled", false) && dlssReady();
-                bool chosenFsr = ns.ReadSetting("GPU", "fsr_enabled", false);
+                bool chosenDlss = form.ReadSetting("GPU", "dlss_enabled", false) && dlssReady();
+                bool chosenFsr = form.ReadSetting("GPU", "fsr_enabled", false);
                 method.SelectedIndex = chosenDlss ? 3
                     : !chosenFsr ? 0
-                    : ns.ReadSetting("GPU", "fsr3_enabled", true) && fsr3Installed ? 2 : 1;
-                bool chosenDlssg = ns.ReadSetting("GPU", "dlssg_enabled", false) && dlssgReady();
+                    : form.ReadSetting("GPU", "fsr3_enabled", true) && fsr3Installed ? 2 : 1;
+                bool chosenDlssg = form.ReadSetting("GPU", "dlssg_enabled", false) && dlssgReady();
                 fg.SelectedIndex = chosenDlssg ? 2
-                    : ns.ReadSetting("GPU", "framegen_enabled", false) && fsr3Installed ? 1 : 0;
+                    : form.ReadSetting("GPU", "framegen_enabled", false) && fsr3Installed ? 1 : 0;
                 // Cleared before refresh so that later user changes save again.
                 loading = false;
                 refresh();
             }
 
-            public void op()
+            public void Load()
             {
                 load();
             }
 
-            public void oq(object param0, EventArgs param1)
+            public void MethodChanged(object sender, EventArgs e)
             {
                 // Refuses a method whose files are missing and returns to the last accepted one.
                 // Setting SelectedIndex raises this handler again; the restored value passes the
                 // checks and is saved.
                 if (!loading && ((method.SelectedIndex == 3 && !dlssReady()) || (method.SelectedIndex == 2 && !fsr3Installed)))
                 {
-                    MessageBox.Show(ns, method.SelectedIndex == 3
+                    MessageBox.Show(form, method.SelectedIndex == 3
                         ? "DLSS needs NVIDIA's files. Use \"Download NVIDIA DLSS\" first (RTX cards only)."
                         : "FSR 3.1 needs amd_fidelityfx_vk.dll next to GT7.exe.");
                     method.SelectedIndex = Math.Max(0, lastMethod);
@@ -266,7 +266,7 @@ namespace WelvaVel
                 // is ticked.
                 if (!loading && method.SelectedIndex == 3 && lastMethod != 3 && proBoxes[0].Checked)
                 {
-                    MessageBox.Show(ns,
+                    MessageBox.Show(form,
                         "NVIDIA DLSS cannot be used with the PS4 Pro 3200 x 1800 picture: the game already rebuilds that picture itself. In PS4 Pro mode, pick \"PS4 (no Pro mode)\" or \"PS4 Pro, 1080p TV\" first, or untick the 3200 x 1800 box.");
                     method.SelectedIndex = Math.Max(0, lastMethod);
                     return;
@@ -276,26 +276,26 @@ namespace WelvaVel
                 refresh();
             }
 
-            public void os(object param0, EventArgs param1)
+            public void QualityChanged(object sender, EventArgs e)
             {
                 save();
                 refresh();
             }
 
-            public void ot(object param0, EventArgs param1)
+            public void DetailChanged(object sender, EventArgs e)
             {
-                try { ns.WriteSetting("GPU", "dlss_texture_detail", detailKeys[Math.Max(0, detail.SelectedIndex)]); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "dlss_texture_detail", detailKeys[Math.Max(0, detail.SelectedIndex)]); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
                 refresh();
             }
 
-            public void ou(object param0, EventArgs param1)
+            public void FrameGenerationChanged(object sender, EventArgs e)
             {
                 // Same guard as for the method list: DLSS frame generation (2) needs its files and
                 // FSR frame generation (1) needs the FSR library.
                 if (!loading && ((fg.SelectedIndex == 2 && !dlssgReady()) || (fg.SelectedIndex == 1 && !fsr3Installed)))
                 {
-                    MessageBox.Show(ns, fg.SelectedIndex == 2
+                    MessageBox.Show(form, fg.SelectedIndex == 2
                         ? "DLSS frame generation needs NVIDIA's files. Use \"Download NVIDIA DLSS\" first (RTX 40 or newer)."
                         : "FSR frame generation needs amd_fidelityfx_vk.dll next to GT7.exe.");
                     fg.SelectedIndex = Math.Max(0, lastFg);
@@ -306,12 +306,12 @@ namespace WelvaVel
                 refresh();
             }
 
-            public void ov(object param0, EventArgs param1)
+            public void MultiplierChanged(object sender, EventArgs e)
             {
                 save();
             }
 
-            public void ow(object param0, EventArgs param1)
+            public void AddDlssClick(object sender, EventArgs e)
             {
                 // The DLSS files are likely held open while the game runs, so replacing them then
                 // could fail. Each Process object is disposed at once, since only the count is
@@ -319,14 +319,14 @@ namespace WelvaVel
                 Process[] running = Process.GetProcessesByName("GT7");
                 bool gameRunning = running.Length > 0;
                 foreach (Process p in running) p.Dispose();
-                if (gameRunning) { MessageBox.Show(ns, "Close GT7 before adding or replacing the DLSS files."); return; }
+                if (gameRunning) { MessageBox.Show(form, "Close GT7 before adding or replacing the DLSS files."); return; }
                 using (var picker = new FolderBrowserDialog
                 {
                     Description = "Pick the folder with your NVIDIA DLSS files: nvngx_dlss.dll and Streamline's sl.*.dll "
                         + "for upscaling; for frame generation also nvngx_dlssg.dll and NvLowLatencyVk.dll (from NVIDIA's DLSS and Streamline SDKs)."
                 })
                 {
-                    if (picker.ShowDialog(ns) != System.Windows.Forms.DialogResult.OK) return;
+                    if (picker.ShowDialog(form) != System.Windows.Forms.DialogResult.OK) return;
                     string[] names = { "nvngx_dlss.dll", "nvngx_dlssg.dll", "sl.interposer.dll", "sl.common.dll",
                         "sl.dlss.dll", "sl.dlss_g.dll", "sl.reflex.dll", "sl.pcl.dll", "NvLowLatencyVk.dll" };
                     int copied = 0;
@@ -349,122 +349,122 @@ namespace WelvaVel
                     }
                     catch (Exception exception)
                     {
-                        MessageBox.Show(ns, "Could not copy the DLSS files: " + exception.Message);
+                        MessageBox.Show(form, "Could not copy the DLSS files: " + exception.Message);
                     }
                     // The status is refreshed even after a failed copy, because files copied
                     // before the error stay in place.
                     refreshDlss();
-                    MessageBox.Show(ns, copied == 0 ? "No DLSS files were found in that folder."
+                    MessageBox.Show(form, copied == 0 ? "No DLSS files were found in that folder."
                         : "Copied " + copied + " DLSS file(s) into the dlss folder.");
                 }
             }
 
-            public void oz(object param0, EventArgs param1)
+            public void DownloadDlssClick(object sender, EventArgs e)
             {
                 Process[] running = Process.GetProcessesByName("GT7");
                 bool gameRunning = running.Length > 0;
                 foreach (Process p in running) p.Dispose();
-                if (gameRunning) { MessageBox.Show(ns, "Close GT7 before downloading the DLSS files."); return; }
-                if (MessageBox.Show(ns,
+                if (gameRunning) { MessageBox.Show(form, "Close GT7 before downloading the DLSS files."); return; }
+                if (MessageBox.Show(form,
                         "Download NVIDIA DLSS 310.9.16 and Streamline 2.14.16 (about 70 MB) into the dlss folder?\n\nFrom: NVIDIA's own GitHub repositories (github.com/NVIDIA/DLSS and github.com/NVIDIA-RTX/Streamline). JaldaRia does not ship these files.\n\nChecks: each file must match a pinned SHA-256 hash and carry NVIDIA Corporation's digital signature, or it is not used.\n\nNeeds an NVIDIA RTX card (frame generation: RTX 40 or newer). The files are NVIDIA's, under NVIDIA's licenses (see dlss\\NVIDIA-NOTICE.txt).",
                         "Download NVIDIA DLSS", MessageBoxButtons.OKCancel) != System.Windows.Forms.DialogResult.OK) return;
-                // busy is set before the thread starts, and cleared only on the UI thread in po,
-                // so the form's state stays locked for the whole download.
-                ns.busy = true;
-                ns.RefreshState();
-                ns.status.Text = "Downloading the NVIDIA DLSS files...";
+                // busy is set before the thread starts, and cleared only on the UI thread in
+                // DownloadDlssFiles, so the form's state stays locked for the whole download.
+                form.busy = true;
+                form.RefreshState();
+                form.status.Text = "Downloading the NVIDIA DLSS files...";
                 // A background thread will not keep the process alive if the window closes during
                 // the download.
-                new System.Threading.Thread(po) { IsBackground = true }.Start();
+                new System.Threading.Thread(DownloadDlssFiles) { IsBackground = true }.Start();
             }
 
-            public void pa(object sender, PaintEventArgs e)
+            public void SharpnessHintPaint(object sender, PaintEventArgs e)
             {
                 // The line is drawn one pixel above the bottom edge, so it stays inside the
                 // control.
                 using (var pen = new Pen(Dark.Line)) e.Graphics.DrawLine(pen, 0, sharpnessHint.Height - 1, sharpnessHint.Width, sharpnessHint.Height - 1);
             }
 
-            public void pb(object param0, EventArgs param1)
+            public void SharpnessChanged(object sender, EventArgs e)
             {
                 // Unlike the other lists, this indexes with no Math.Max; a cleared selection (-1)
                 // throws, and the catch reports it as a save failure.
-                try { ns.WriteSetting("GPU", "texture_lod_bias", sharpnessValues[sharpness.SelectedIndex]); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "texture_lod_bias", sharpnessValues[sharpness.SelectedIndex]); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pc(object param0, EventArgs param1)
+            public void CacheSizeChanged(object sender, EventArgs e)
             {
-                try { ns.WriteSetting("GPU", "driver_cache_gb", (int)cacheSize.Value); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "driver_cache_gb", (int)cacheSize.Value); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pd(object param0, EventArgs param1)
+            public void CacheUnlimitedChanged(object sender, EventArgs e)
             {
                 cacheSize.Enabled = !cacheUnlimited.Checked;
-                try { ns.WriteSetting("GPU", "driver_cache_unlimited", cacheUnlimited.Checked); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "driver_cache_unlimited", cacheUnlimited.Checked); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pe(object param0, EventArgs param1)
+            public void FpsLockChanged(object sender, EventArgs e)
             {
                 // Index 1 is 60 fps; every other index, including -1, is stored as 30.
-                try { ns.WriteSetting("GPU", "race_fps_lock", fpsLock.SelectedIndex == 1 ? 60 : 30); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "race_fps_lock", fpsLock.SelectedIndex == 1 ? 60 : 30); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pf(object param0, EventArgs param1)
+            public void BatchChanged(object sender, EventArgs e)
             {
-                try { ns.WriteSetting("GPU", "compile_batch_ms", batchValues[batch.SelectedIndex]); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "compile_batch_ms", batchValues[batch.SelectedIndex]); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pg(object param0, EventArgs param1)
+            public void CompileModeChanged(object sender, EventArgs e)
             {
                 // The batch time only applies in compile mode 0.
                 batch.Enabled = mode.SelectedIndex == 0;
-                try { ns.WriteSetting("GPU", "compile_mode", mode.SelectedIndex); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.WriteSetting("GPU", "compile_mode", mode.SelectedIndex); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pi(object param0, EventArgs param1)
+            public void LogLevelChanged(object sender, EventArgs e)
             {
                 // A cleared selection is ignored rather than indexing Levels with -1.
                 if (logLevel.SelectedIndex < 0) return;
-                ns.settings.StdoutLevel = LogFiles.Levels[logLevel.SelectedIndex];
-                try { ns.settings.Save(); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the logging level: " + exception.Message); }
+                form.settings.StdoutLevel = LogFiles.Levels[logLevel.SelectedIndex];
+                try { form.settings.Save(); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the logging level: " + exception.Message); }
             }
 
             // Hiding Advanced hides the whole Advanced page, and a page open when it
             // disappears gives way to About.
-            public void pj(bool on)
+            public void ShowAdvancedPage(bool on)
             {
-                ns.pageItems["Advanced"].Visible = on;
-                if (!on && advancedPanel.Visible) ns.ShowSettings("About", false);
+                form.pageItems["Advanced"].Visible = on;
+                if (!on && advancedPanel.Visible) form.ShowSettings("About", false);
             }
 
-            public void pk(object param0, EventArgs param1)
+            public void AdvancedShownChanged(object sender, EventArgs e)
             {
-                ns.settings.ShowAdvanced = advancedShown.Checked;
+                form.settings.ShowAdvanced = advancedShown.Checked;
                 showAdvanced(advancedShown.Checked);
-                try { ns.settings.Save(); }
-                catch (Exception exception) { MessageBox.Show(ns, "Could not save the setting: " + exception.Message); }
+                try { form.settings.Save(); }
+                catch (Exception exception) { MessageBox.Show(form, "Could not save the setting: " + exception.Message); }
             }
 
-            public void pl(object param0, EventArgs param1)
+            public void WindowShown(object sender, EventArgs e)
             {
                 // Focus goes to Play when it can be used, otherwise to the gear button.
-                ns.ActiveControl = ns.play.Enabled ? (Control)ns.play : gear;
-                if (ns.ReadSetting("Launcher", "check_updates", true)) ns.CheckForUpdate(false);
+                form.ActiveControl = form.play.Enabled ? form.play : gear;
+                if (form.ReadSetting("Launcher", "check_updates", true)) form.CheckForUpdate(false);
             }
 
-            public void pm(object param0, FormClosedEventArgs param1)
+            public void WindowClosed(object sender, FormClosedEventArgs e)
             {
                 stateTimer.Dispose();
             }
 
-            public void po()
+            public void DownloadDlssFiles()
             {
                 string message;
                 int copied;
@@ -473,133 +473,133 @@ namespace WelvaVel
                     // Install runs on this worker thread, so each progress text is marshalled to
                     // the UI thread.
                     copied = DlssDownload.Install(dlssDir, text =>
-                        ns.BeginInvoke((Action)(() => dlssStatus.Text = text)));
+                        form.BeginInvoke((Action)(() => dlssStatus.Text = text)));
                     message = copied == 0 ? "The NVIDIA DLSS files were already up to date."
                         : "Downloaded and checked " + copied + " NVIDIA DLSS file(s).";
                 }
                 catch (Exception exception) { message = "Could not download the DLSS files: " + exception.Message; }
                 // The final state is also applied on the UI thread. The message is built before
                 // the hop, so a failure and a success end the same way.
-                ns.BeginInvoke((Action)(() =>
+                form.BeginInvoke((Action)(() =>
                 {
-                    ns.busy = false;
-                    ns.RefreshState();
+                    form.busy = false;
+                    form.RefreshState();
                     refreshDlss();
-                    MessageBox.Show(ns, message);
+                    MessageBox.Show(form, message);
                 }));
             }
 
-            internal sealed class ah
+            internal sealed class DownloadProgress
             {
-                public LoaderForm.ag pp;
+                public LoaderForm.Widgets widgets;
                 public string message;
 
-                public void pq(string text)
+                public void ShowProgress(string text)
                 {
-                    pp.ns.BeginInvoke((Action)(() => pp.dlssStatus.Text = text));
+                    widgets.form.BeginInvoke((Action)(() => widgets.dlssStatus.Text = text));
                 }
 
-                public void pr()
+                public void Finish()
                 {
-                    pp.ns.busy = false;
-                    pp.ns.RefreshState();
-                    pp.refreshDlss();
-                    MessageBox.Show(pp.ns, message);
+                    widgets.form.busy = false;
+                    widgets.form.RefreshState();
+                    widgets.refreshDlss();
+                    MessageBox.Show(widgets.form, message);
                 }
 
-                internal sealed class ai
+                internal sealed class ProgressText
                 {
-                    public LoaderForm.ag.ah ps;
-                    public LoaderForm.ag pt;
+                    public LoaderForm.Widgets.DownloadProgress download;
+                    public LoaderForm.Widgets widgets;
                     public string text;
 
-                    public void pu()
+                    public void Show()
                     {
-                        pt.dlssStatus.Text = text;
+                        widgets.dlssStatus.Text = text;
                     }
                 }
             }
         }
 
-        private sealed class aj
+        private sealed class PageLink
         {
-            public LoaderForm.ag pv;
+            public LoaderForm.Widgets widgets;
             public string page;
 
-            public void pw(object param0, EventArgs param1)
+            public void Open(object sender, EventArgs e)
             {
-                pv.ns.ShowSettings(page, true);
+                widgets.form.ShowSettings(page, true);
             }
         }
 
-        private sealed class ak
+        private sealed class ProBox
         {
-            public LoaderForm.ag px;
+            public LoaderForm.Widgets widgets;
             public CheckBox changed;
 
-            public void py(object param0, EventArgs param1)
+            public void CheckedChanged(object sender, EventArgs e)
             {
-                if (px.proApplying)
+                if (widgets.proApplying)
                     return;
                 // Ticking the 3200 x 1800 box while DLSS is chosen is undone at once. proApplying
                 // keeps that undo from running this handler again.
-                if (ReferenceEquals(changed, px.proBoxes[0]) && changed.Checked && px.method.SelectedIndex == 3)
+                if (ReferenceEquals(changed, widgets.proBoxes[0]) && changed.Checked && widgets.method.SelectedIndex == 3)
                 {
                     // The 3200 x 1800 picture cannot be combined with NVIDIA DLSS.
-                    px.proApplying = true;
+                    widgets.proApplying = true;
                     changed.Checked = false;
-                    px.proApplying = false;
-                    MessageBox.Show(px.ns,
+                    widgets.proApplying = false;
+                    MessageBox.Show(widgets.form,
                         "The 3200 x 1800 picture cannot be used with NVIDIA DLSS: the game already rebuilds that picture itself. Pick another upscaling method first.");
                     return;
                 }
-                if (ReferenceEquals(changed, px.proBoxes[0]) && changed.Checked)
-                    px.proDropUnshownDlss();
+                if (ReferenceEquals(changed, widgets.proBoxes[0]) && changed.Checked)
+                    widgets.proDropUnshownDlss();
                 // The mode list follows the boxes. Setting SelectedIndex fires its own handler,
                 // which refreshes; when the index is unchanged no event fires, so refresh here.
-                int found = px.proModeOfBoxes();
-                if (found != px.proMode.SelectedIndex)
-                    px.proMode.SelectedIndex = found;
+                int found = widgets.proModeOfBoxes();
+                if (found != widgets.proMode.SelectedIndex)
+                    widgets.proMode.SelectedIndex = found;
                 else
-                    px.proRefresh();
+                    widgets.proRefresh();
             }
         }
 
         // Starts shadNet and this computer's own server when nothing is running
         // yet, then points the game at both. Runs off the UI thread; finishes on it.
-        private sealed class bm
+        private sealed class HostingWorker
         {
             public string id;
             public string shadnetExe;
             public string serverExe;
             public string address;
             public bool vpn;
-            public LoaderForm sd;
+            public LoaderForm form;
             public Action done;
 
-            public void se()
+            public void StartAgain()
             {
-                sd.RefreshOnline();
-                sd.StartHosting(done);
+                form.RefreshOnline();
+                form.StartHosting(done);
             }
 
-            public void sf()
+            public void Run()
             {
                 string problem = null;
                 try
                 {
                     // shadNet is only started when none runs from its folder. A leftover
                     // worlds.cfg.running is deleted before the start.
-                    Process[] shadnet = Running("shadnet", sd.ShadNetFolder);
+                    Process[] shadnet = Running("shadnet", form.ShadNetFolder);
                     foreach (Process p in shadnet) p.Dispose();
                     if (shadnet.Length == 0)
                     {
-                        sd.EnsureShadNetKeys();
-                        string leftover = Path.Combine(sd.ShadNetFolder, "worlds.cfg.running");
+                        form.EnsureShadNetKeys();
+                        string leftover = Path.Combine(form.ShadNetFolder, "worlds.cfg.running");
                         if (File.Exists(leftover)) File.Delete(leftover);
                         Process.Start(new ProcessStartInfo(shadnetExe)
                         {
-                            WorkingDirectory = sd.ShadNetFolder,
+                            WorkingDirectory = form.ShadNetFolder,
                             WindowStyle = ProcessWindowStyle.Minimized
                         }).Dispose();
                     }
@@ -609,81 +609,81 @@ namespace WelvaVel
                         throw new InvalidOperationException("shadNet did not start (see its window).");
                     // Any server already running from this folder is stopped first. Errors are
                     // ignored so that one that has already exited does not stop the start.
-                    foreach (Process old in Running("WelvaVelServer", sd.ServerFolder))
+                    foreach (Process old in Running("WelvaVelServer", form.ServerFolder))
                     {
                         try { old.Kill(); old.WaitForExit(3000); } catch (Exception) { }
                         old.Dispose();
                     }
-                    string eboot = sd.GameFile("eboot.bin");
+                    string eboot = form.GameFile("eboot.bin");
                     ProcessStartInfo serverInfo = new ProcessStartInfo(serverExe,
-                            "--data \"" + sd.ServerData + "\" --invite " + sd.InviteToken()
-                            + " --shadnet \"" + sd.ShadNetFolder + "\" --require-pass"
-                            + (sd.listPublicly.Checked ? " --list \"" + id.Replace("\"", "\\\"") + "\"" : "")
+                            "--data \"" + form.ServerData + "\" --invite " + form.InviteToken()
+                            + " --shadnet \"" + form.ShadNetFolder + "\" --require-pass"
+                            + (form.listPublicly.Checked ? " --list \"" + id.Replace("\"", "\\\"") + "\"" : "")
                             + (eboot != null ? " --gt7-eboot \"" + eboot + "\"" : ""));
-                    serverInfo.WorkingDirectory = sd.ServerFolder;
+                    serverInfo.WorkingDirectory = form.ServerFolder;
                     serverInfo.WindowStyle = ProcessWindowStyle.Minimized;
                     Process.Start(serverInfo).Dispose();
                     if (!OnlinePlay.WaitForPort(7890, 15))
                         throw new InvalidOperationException("WelvaVelServer did not start (see its window).");
                     // The account's own password is saved, so a returning player keeps
                     // the same identity.
-                    string savedPassword = OnlinePlay.StoredPassword(sd.root, id);
+                    string savedPassword = OnlinePlay.StoredPassword(form.root, id);
                     // Joins this computer's own server with the invite token. The saved password
                     // is only sent when one exists.
-                    Dictionary<string, object> reply = OnlinePlay.Get("http://127.0.0.1:" + 7890 + "/welvavel/invite/join?token=" + sd.InviteToken()
-                            + "&online=" + Uri.EscapeDataString(id) + "&secret=" + OnlinePlay.Secret(sd.root)
-                            + "&pass=" + OnlinePlay.FreshPass(sd.root)
+                    Dictionary<string, object> reply = OnlinePlay.Get("http://127.0.0.1:" + 7890 + "/welvavel/invite/join?token=" + form.InviteToken()
+                            + "&online=" + Uri.EscapeDataString(id) + "&secret=" + OnlinePlay.Secret(form.root)
+                            + "&pass=" + OnlinePlay.FreshPass(form.root)
                             + (savedPassword != null ? "&password=" + Uri.EscapeDataString(savedPassword) : ""), 15000);
                     // The reply's result must be the text "True"; otherwise its message becomes
                     // the error shown.
                     if (OnlinePlay.Text(reply, "result") != "True")
                         throw new InvalidOperationException(OnlinePlay.Text(reply, "message"));
-                    OnlinePlay.SetAccount(sd.root, id, OnlinePlay.Text(reply, "password"));
-                    sd.UseShadNet("127.0.0.1");
+                    OnlinePlay.SetAccount(form.root, id, OnlinePlay.Text(reply, "password"));
+                    form.UseShadNet("127.0.0.1");
                     // The VPN address is only passed in VPN mode.
-                    sd.UseServer(id, "127.0.0.1:" + 7890, vpn ? address : null);
+                    form.UseServer(id, "127.0.0.1:" + 7890, vpn ? address : null);
                 }
                 catch (Exception exception) { problem = exception.Message; }
                 // Always runs on the UI thread, on success or failure, so the host button is
                 // enabled again and preparingServer is cleared.
-                sd.BeginInvoke((Action)(() =>
+                form.BeginInvoke((Action)(() =>
                 {
-                    sd.startHosting.Enabled = true;
-                    sd.RefreshOnline();
-                    sd.ShowInviteCode();
-                    sd.preparingServer = false;
+                    form.startHosting.Enabled = true;
+                    form.RefreshOnline();
+                    form.ShowInviteCode();
+                    form.preparingServer = false;
                     if (problem != null)
                     {
-                        sd.hostState.Text = "Could not start hosting: " + problem;
+                        form.hostState.Text = "Could not start hosting: " + problem;
                         // A message box is shown, and done is called, only when a caller waits for
                         // hosting to finish.
-                        if (done != null) MessageBox.Show(sd, sd.hostState.Text);
+                        if (done != null) MessageBox.Show(form, form.hostState.Text);
                         return;
                     }
-                    sd.SetStatus("Hosting. Send friends the invite code, then press Play online.");
+                    form.SetStatus("Hosting. Send friends the invite code, then press Play online.");
                     if (done != null) done();
                 }));
             }
 
-            internal sealed class bn
+            internal sealed class HostingOutcome
             {
-                public LoaderForm.bm sg;
+                public LoaderForm.HostingWorker worker;
                 public string problem;
 
-                public void sh()
+                public void Show()
                 {
-                    sg.sd.startHosting.Enabled = true;
-                    sg.sd.RefreshOnline();
-                    sg.sd.ShowInviteCode();
-                    sg.sd.preparingServer = false;
+                    worker.form.startHosting.Enabled = true;
+                    worker.form.RefreshOnline();
+                    worker.form.ShowInviteCode();
+                    worker.form.preparingServer = false;
                     if (problem != null)
                     {
-                        sg.sd.hostState.Text = "Could not start hosting: " + problem;
-                        if (sg.done != null) MessageBox.Show(sg.sd, sg.sd.hostState.Text);
+                        worker.form.hostState.Text = "Could not start hosting: " + problem;
+                        if (worker.done != null) MessageBox.Show(worker.form, worker.form.hostState.Text);
                         return;
                     }
-                    sg.sd.SetStatus("Hosting. Send friends the invite code, then press Play online.");
-                    if (sg.done != null) sg.done();
+                    worker.form.SetStatus("Hosting. Send friends the invite code, then press Play online.");
+                    if (worker.done != null) worker.done();
                 }
             }
         }

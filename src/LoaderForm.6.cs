@@ -30,7 +30,7 @@ namespace WelvaVel {
         /// <summary>The outside process Set up waits on; killed when the window closes.</summary>
         private Process toolProcess;
         /// <summary>Disposed when the window closes: the open Set up log.</summary>
-        private Stream Stream;
+        private Stream setupLog;
         private DarkComboBox hostAddress;
         private Button startHosting, stopHosting, signOut;
         private CheckBox listPublicly;
@@ -216,10 +216,6 @@ namespace WelvaVel {
             var check = new Button { Text = "Check now", AutoSize = true };
             check.Click += delegate { CheckForUpdate(true); };
             panel.Controls.Add(new SettingRow("Updates", check));
-        }
-
-        sealed partial class ag {
-            public LoaderForm ns { get { return form; } }
         }
     }
 }

@@ -45,18 +45,18 @@ namespace WelvaVel {
         }
 
         /// <summary>Converts the game, prepares GT7.exe and saves the settings. Every line goes to
-        /// logs\setup.log (the open Stream) and, but for a failure's reason, to show. Returns null
+        /// logs\setup.log (the open setupLog) and, but for a failure's reason, to show. Returns null
         /// when it succeeded, else the reason it stopped.</summary>
         private string Setup(Action<string> show) {
             Action<string> write = delegate(string line) {
                 lock (logLock) {
                     byte[] bytes = Encoding.UTF8.GetBytes(DateTime.Now.ToString("HH:mm:ss ", CultureInfo.InvariantCulture) + line + Environment.NewLine);
-                    Stream.Write(bytes, 0, bytes.Length);
-                    Stream.Flush();
+                    setupLog.Write(bytes, 0, bytes.Length);
+                    setupLog.Flush();
                 }
             };
             Action<string> say = delegate(string line) { write(line); show(line); };
-            lock (logLock) Stream = new FileStream(LogFiles.Prepare(root, "setup.log"), FileMode.Create, FileAccess.Write, FileShare.Read);
+            lock (logLock) setupLog = new FileStream(LogFiles.Prepare(root, "setup.log"), FileMode.Create, FileAccess.Write, FileShare.Read);
             try {
                 say("Setting up from " + settings.Game + (settings.Update.Length > 0 ? " and " + settings.Update : "") + ".");
                 ConvertGame(say);
@@ -71,7 +71,7 @@ namespace WelvaVel {
                 write(reason);
                 return reason;
             } finally {
-                lock (logLock) { Stream.Dispose(); Stream = null; }
+                lock (logLock) { setupLog.Dispose(); setupLog = null; }
             }
         }
 

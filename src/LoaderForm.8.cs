@@ -5,20 +5,20 @@ using System.Windows.Forms;
 
 namespace WelvaVel {
     internal partial class LoaderForm : Form, IBackdrop {
-        // Starts (or restarts) this PC's server for the signed-in account: bm.sf on a worker
-        // thread, the Start button disabled meanwhile. done runs once it hosts.
+        // Starts (or restarts) this PC's server for the signed-in account: HostingWorker.Run on a
+        // worker thread, the Start button disabled meanwhile. done runs once it hosts.
         private void StartHosting(Action done) {
-            var worker = new bm {
+            var worker = new HostingWorker {
                 id = accountId.Text.Trim(),
                 shadnetExe = Path.Combine(ShadNetFolder, "shadnet.exe"),
                 serverExe = Path.Combine(ServerFolder, "WelvaVelServer.exe"),
                 address = SelectedAddress,
                 vpn = hostAddress.SelectedIndex >= 0 && Array.IndexOf(OnlinePlay.Vpns, addresses[hostAddress.SelectedIndex].Value) >= 0,
-                sd = this,
+                form = this,
                 done = done
             };
             // Whatever stops the start here leaves Play free again.
-            if (!OnlinePlay.SignedIn(root)) { preparingServer = false; AskForSignIn(new Action(worker.se)); return; }
+            if (!OnlinePlay.SignedIn(root)) { preparingServer = false; AskForSignIn(new Action(worker.StartAgain)); return; }
             if (!ValidOnlineId(worker.id)) { preparingServer = false; AskForOnlineId(); return; }
             foreach (string exe in new[] { worker.serverExe, worker.shadnetExe }) {
                 if (File.Exists(exe)) continue;
@@ -29,7 +29,7 @@ namespace WelvaVel {
             }
             startHosting.Enabled = false;
             hostState.Text = "Starting WelvaVelServer and shadNet...";
-            new Thread(worker.sf) { IsBackground = true }.Start();
+            new Thread(worker.Run) { IsBackground = true }.Start();
         }
     }
 }

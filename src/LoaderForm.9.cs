@@ -6,14 +6,14 @@ using System.Windows.Forms;
 namespace WelvaVel {
     internal partial class LoaderForm : Form, IBackdrop {
         /// <summary>The Graphics page's widgets and handlers (the constructor fills it).</summary>
-        private ag graphics;
+        private Widgets graphics;
         /// <summary>The newer version the update service offers, and its package; null until a
         /// check finds one.</summary>
         private string updateVersion, updatePackage;
 
-        private void AddDlss() { graphics.ow(addDlss, EventArgs.Empty); }
+        private void AddDlss() { graphics.AddDlssClick(addDlss, EventArgs.Empty); }
 
-        private void DownloadDlss() { graphics.oz(downloadDlss, EventArgs.Empty); }
+        private void DownloadDlss() { graphics.DownloadDlssClick(downloadDlss, EventArgs.Empty); }
 
         /// <summary>Copies NVIDIA's DLSS library into dir (the dlss folder) and beside the
         /// renderer, which loads it from root\libs.</summary>

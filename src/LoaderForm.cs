@@ -570,7 +570,7 @@ namespace WelvaVel
                     && Hash1K(System.IO.Path.Combine(dlssDir, methodPairs[3].RendererRelative)) == DlssLibraryHash;
             };
             Func<bool> dlssgReady = delegate { return Hash1K(System.IO.Path.Combine(dlssDir, fgPairs[2].RendererRelative)) == DlssgLibraryHash; };
-            graphics = new ag { form = this, fsr3Installed = fsr3Installed, dlssDir = dlssDir, method = method, methodNote = methodNote, quality = quality, qualityNote = qualityNote, qualityScales = qualityScales, rcas = rcas, detail = detail, detailNote = detailNote, detailRow = detailRow, detailKnown = detailKnown, dlssStatus = dlssStatus, fg = fg, fgNote = fgNote, fgAdvice = fgAdvice, mult = mult, multRow = multRow, proDlssRefresh = proDlssRefresh, dlssReady = dlssReady, dlssgReady = dlssgReady };
+            graphics = new Widgets { form = this, fsr3Installed = fsr3Installed, dlssDir = dlssDir, method = method, methodNote = methodNote, quality = quality, qualityNote = qualityNote, qualityScales = qualityScales, rcas = rcas, detail = detail, detailNote = detailNote, detailRow = detailRow, detailKnown = detailKnown, dlssStatus = dlssStatus, fg = fg, fgNote = fgNote, fgAdvice = fgAdvice, mult = mult, multRow = multRow, proDlssRefresh = proDlssRefresh, dlssReady = dlssReady, dlssgReady = dlssgReady };
             save = delegate
             {
                 int methodIndex = method.SelectedIndex;
@@ -642,7 +642,7 @@ namespace WelvaVel
                 // generation list.
                 multRow.Visible = fg.SelectedIndex == 2;
                 proDlssRefresh();
-                graphics.om();
+                graphics.RefreshNotes();
             };
             Action load = delegate
             {
@@ -661,7 +661,7 @@ namespace WelvaVel
                 loading = false;
             };
             Action refreshDlss = delegate { refresh(); };
-            graphics.has = graphics.oh;
+            graphics.has = graphics.HasDlssFile;
             graphics.refreshDlss = refreshDlss;
             lastMethod = -1;
             lastFg = -1;
@@ -825,16 +825,16 @@ namespace WelvaVel
             folders.Controls.Add(OpenRow("Logs (stdout.log, stderr.log, setup.log)", delegate { OpenSubfolder("logs"); }, "Open log folder"));
             folders.Controls.Add(OpenRow("Shaders", delegate { OpenSubfolder("shaders"); }, "Open folder"));
             folders.Controls.Add(OpenRow("Photos (exported from the game's gallery)", delegate { OpenSubfolder("Photos"); }, "Open folder"));
-            TableLayoutPanel log2 = Section(aboutPage, "Logging");
+            TableLayoutPanel logging = Section(aboutPage, "Logging");
             logLevel = new DarkComboBox { Width = 200, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
             logLevel.Items.AddRange(LogFiles.Levels);
             logLevel.SelectedIndex = LogFiles.LevelIndex(settings.StdoutLevel);
             logLevel.SelectedIndexChanged += delegate { if (!loading) save(); };
-            log2.Controls.Add(new SettingRow("stdout.log minimum level", logLevel));
-            log2.Controls.Add(Hint("The selected level and below, from the next launch. Previous logs are kept with a timestamp."));
+            logging.Controls.Add(new SettingRow("stdout.log minimum level", logLevel));
+            logging.Controls.Add(Hint("The selected level and below, from the next launch. Previous logs are kept with a timestamp."));
             advancedShown = new ToggleRow { Text = "Show the Advanced page (experimental renderer switches)", Checked = settings.ShowAdvanced };
-            log2.Controls.Add(advancedShown);
-            log2.Controls.Add(Hint("Hiding it keeps the switches already set there; they still apply when the game starts."));
+            logging.Controls.Add(advancedShown);
+            logging.Controls.Add(Hint("Hiding it keeps the switches already set there; they still apply when the game starts."));
 
             Panel advancedPanel = new Panel { Dock = DockStyle.Fill, BackColor = Dark.Panel, Visible = false, Padding = new Padding(46, 34, 46, 30) };
             TableLayoutPanel advanced = new TableLayoutPanel { Dock = DockStyle.Fill, Margin = new Padding(0) };
@@ -884,7 +884,7 @@ namespace WelvaVel
             FormClosed += delegate
             {
                 stateTimer.Stop();
-                if (Stream != null) Stream.Dispose();
+                if (setupLog != null) setupLog.Dispose();
                 if (toolProcess != null)
                 {
                     try { if (!toolProcess.HasExited) toolProcess.Kill(); } catch { }
