@@ -199,7 +199,7 @@ namespace WelvaVel
                 {
                     using (System.Drawing.Drawing2D.LinearGradientBrush lg =
                         new System.Drawing.Drawing2D.LinearGradientBrush(ClientRectangle,
-                            Color.FromArgb(14, 15, 19), Color.FromArgb(52, 14, 20), 0f))
+                            Dark.Back, Color.FromArgb(52, 14, 20), 0f))
                         fg.FillRectangle(lg, ClientRectangle);
                     return;
                 }
@@ -469,9 +469,9 @@ namespace WelvaVel
                 {
                     // The logo is drawn 330 px wide at its own aspect ratio, 12 px above the
                     // caption; a 1000×300 logo comes out 99 px high.
-                    int lh = 330, lw = lh * Logo.Height / Logo.Width;
+                    int logoWidth = 330, logoHeight = logoWidth * Logo.Height / Logo.Width;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(Logo, new Rectangle(Left_, caption - 12 - lw, lh, lw));
+                    g.DrawImage(Logo, new Rectangle(Left_, caption - 12 - logoHeight, logoWidth, logoHeight));
                 }
                 else
                 {
@@ -535,12 +535,12 @@ namespace WelvaVel
                         Color.FromArgb(226, 230, 238), TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.WordBreak);
                 }
 
-                Font small2 = Dark.Caps(9);
+                Font versionFont = Dark.Caps(9);
                 {
-                    Size size = TextRenderer.MeasureText(Version, small2);
+                    Size size = TextRenderer.MeasureText(Version, versionFont);
                     // The version sits at the bottom right, 30 px from the right edge and 24 px
                     // from the bottom.
-                    TextRenderer.DrawText(g, Version, small2,
+                    TextRenderer.DrawText(g, Version, versionFont,
                         new Point(Width - size.Width - 30, Height - size.Height - 24),
                         Color.FromArgb(200, 204, 212), TextFormatFlags.NoPrefix);
                 }

@@ -182,7 +182,7 @@ namespace WelvaVel {
                 // would split a name on the next read.
                 WriteSetting("General", "player_names", string.Join(",", portNames.Select(n => n.Replace(",", ""))));
             };
-            using (var ports4 = new PortsForm(ports, names, apply)) ports4.ShowDialog(this);
+            using (var dialog = new PortsForm(ports, names, apply)) dialog.ShowDialog(this);
         }
 
         private void OpenFolder() { Process.Start("explorer.exe", "\"" + root + "\""); }
@@ -280,12 +280,12 @@ namespace WelvaVel {
         /// the ones before. Errors are not caught here; callers must handle them. A section holding
         /// a non-object value is replaced by an empty one.
         /// </summary>
-        private void WriteSetting(string sectionName, string key, object on) {
+        private void WriteSetting(string sectionName, string key, object value) {
             var config = LoadConfig();
             object section;
             var typed = config.TryGetValue(sectionName, out section) ? section as Dictionary<string, object> : null;
             if (typed == null) config[sectionName] = typed = new Dictionary<string, object>();
-            typed[key] = on;
+            typed[key] = value;
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             // UTF-8 without a byte order mark.
             File.WriteAllText(ConfigPath, new JavaScriptSerializer().Serialize(config), new UTF8Encoding(false));
@@ -341,8 +341,8 @@ namespace WelvaVel {
         private static string ModeText(long key) { return (key >> 32) + " x " + (key & 0xFFFFFFFFL); }
 
         private void AddScreenSettings(TableLayoutPanel panel) {
-            int native, native2, desktopHz;
-            var modes = DisplayModes(out native, out native2, out desktopHz);
+            int nativeWidth, nativeHeight, desktopHz;
+            var modes = DisplayModes(out nativeWidth, out nativeHeight, out desktopHz);
 
             var screenRow = new FlowLayoutPanel { AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 2, 0, 2), WrapContents = false };
             var screen = new DarkComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160, FlatStyle = FlatStyle.Flat };
@@ -363,7 +363,7 @@ namespace WelvaVel {
             // A missing or too-small saved size becomes the native size capped at 1920 x 1080. For
             // example, 2560 x 1440 native gives 1920 x 1080, and 1600 x 900 native gives 1600 x
             // 900.
-            if (w < 640 || h < 360) { w = native > 0 ? Math.Min(1920, native) : 1920; h = native2 > 0 ? Math.Min(1080, native2) : 1080; }
+            if (w < 640 || h < 360) { w = nativeWidth > 0 ? Math.Min(1920, nativeWidth) : 1920; h = nativeHeight > 0 ? Math.Min(1080, nativeHeight) : 1080; }
             // Casting h to uint keeps a negative height from sign-extending over the width bits.
             long want = ((long)w << 32) | (uint)h;
             // A saved size the display does not list is appended, so IndexOf always finds it. keys
@@ -421,11 +421,11 @@ namespace WelvaVel {
             var sizes = new List<long> { 0, 0, 10995116278840L, 14774687499680L, 16492674418240L, 21990232556960L };
             ultra.Items.AddRange(new object[] { "Off (16:9)", "Auto (screen shape)", "21:9 - 2560 x 1080", "21:9 - 3440 x 1440", "24:10 - 3840 x 1600", "32:9 - 5120 x 1440" });
             string aspect = ReadStringSetting("GPU", "aspect_ratio", "16:9");
-            int at2 = aspects.IndexOf(aspect);
+            int aspectIndex = aspects.IndexOf(aspect);
             // An unknown saved ratio is kept as a "Custom" entry with no size, so it is not
             // overwritten on load.
-            if (at2 < 0) { aspects.Add(aspect); sizes.Add(0); ultra.Items.Add("Custom (" + aspect + ")"); at2 = aspects.Count - 1; }
-            ultra.SelectedIndex = at2;
+            if (aspectIndex < 0) { aspects.Add(aspect); sizes.Add(0); ultra.Items.Add("Custom (" + aspect + ")"); aspectIndex = aspects.Count - 1; }
+            ultra.SelectedIndex = aspectIndex;
             ultraRow.Controls.Add(new Label { Text = "Ultrawide", AutoSize = false, Width = 196, Height = 20, BackColor = Color.Transparent, Margin = new Padding(0, 6, 8, 0) });
             ultraRow.Controls.Add(ultra);
             panel.Controls.Add(ultraRow);
