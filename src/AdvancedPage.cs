@@ -314,7 +314,7 @@ namespace WelvaVel
       grid.RowTemplate.Height = 26;
       // Rows added before the template height was set keep their old height, so each one is set by
       // hand.
-      foreach (DataGridViewRow cell in grid.Rows) cell.Height = 26;
+      foreach (DataGridViewRow row in grid.Rows) row.Height = 26;
       grid.CellPainting += delegate (object sender, DataGridViewCellPaintingEventArgs e)
       {
         if (e.RowIndex < 0 || e.ColumnIndex != 1) return;
@@ -351,8 +351,8 @@ namespace WelvaVel
           text = switch_.Described && switch_.Default.Length > 0 ? switch_.Default : "value";
           placeholder = true;
         }
-        var dim = placeholder ? Color.FromArgb(120, 120, 120) : e.CellStyle.ForeColor;
-        TextRenderer.DrawText(g, text, placeholder ? grid.Font : e.CellStyle.Font, textBounds, dim, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+        var textColor = placeholder ? Color.FromArgb(120, 120, 120) : e.CellStyle.ForeColor;
+        TextRenderer.DrawText(g, text, placeholder ? grid.Font : e.CellStyle.Font, textBounds, textColor, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         e.Handled = true;
       };
 
@@ -551,7 +551,7 @@ namespace WelvaVel
         page.Resize -= onResize;
         var rebuilt = new List<Control>();
         foreach (Control c in page.Controls)
-          if ((object)c != (object)title) rebuilt.Add(c);
+          if (c != title) rebuilt.Add(c);
         page.Controls.Clear();
         page.RowStyles.Clear();
         page.ColumnStyles.Clear();
