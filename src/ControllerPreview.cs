@@ -75,15 +75,15 @@ namespace WelvaVel {
 
         // A rounded body and two grips, the right one the left one mirrored: two curves and the
         // line back up the cleft, as the pad diagram draws its own.
-        static GraphicsPath Shell(RectangleF top, float radius, params float[] g) {
+        static GraphicsPath Shell(RectangleF top, float radius, params float[] points) {
             GraphicsPath path = new GraphicsPath(FillMode.Winding);
             path.AddPath(Dark.RoundedRect(top, radius), false);
             foreach (bool right in new[] { false, true }) {
-                Func<int, float> x = i => right ? DW - g[i] : g[i];
+                Func<int, float> x = i => right ? DW - points[i] : points[i];
                 GraphicsPath grip = new GraphicsPath();
-                grip.AddBezier(x(0), g[1], x(2), g[3], x(4), g[5], x(6), g[7]);
-                grip.AddBezier(x(6), g[7], x(8), g[9], x(10), g[11], x(12), g[13]);
-                grip.AddLine(x(12), g[13], x(14), g[15]);
+                grip.AddBezier(x(0), points[1], x(2), points[3], x(4), points[5], x(6), points[7]);
+                grip.AddBezier(x(6), points[7], x(8), points[9], x(10), points[11], x(12), points[13]);
+                grip.AddLine(x(12), points[13], x(14), points[15]);
                 grip.CloseFigure();
                 if (!right) grip.Reverse();
                 path.AddPath(grip, false);

@@ -62,7 +62,7 @@ namespace WelvaVel
 
 			// Chip and anchor coincide, so the chip sits on the touch pad and the leader has no
 			// length.
-			Part pad = Add("touchpad_center", Rect(300f, 110f, 100f, 64f, 12f)); pad.Chip = new PointF(350f, 142f); pad.Anchor = new PointF(350f, 142f);
+			Part touchpad = Add("touchpad_center", Rect(300f, 110f, 100f, 64f, 12f)); touchpad.Chip = new PointF(350f, 142f); touchpad.Anchor = new PointF(350f, 142f);
 			Part options = Add("options", Rect(414f, 116f, 12f, 28f, 6f)); options.Chip = new PointF(452f, 104f); options.Anchor = new PointF(426f, 116f);
 			Part ls = Add("stick_left", Circle(300f, 315f, 30f)); ls.Chip = new PointF(300f, 398f); ls.Anchor = new PointF(300f, 357f);
 			Part rs = Add("stick_right", Circle(400f, 315f, 30f)); rs.Chip = new PointF(400f, 398f); rs.Anchor = new PointF(400f, 357f);

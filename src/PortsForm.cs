@@ -135,12 +135,12 @@ namespace WelvaVel {
             };
             var ok = new Button { Text = "Save", AutoSize = true, Tag = "accent" };
             ok.Click += (_, __) => {
-                var names_ = new string[Players];
+                var trimmed = new string[Players];
                 for (int i = 0; i < Players; i++) {
-                    names_[i] = names[i].Text.Trim();
+                    trimmed[i] = names[i].Text.Trim();
                     // The limit is in UTF-8 bytes, so sixteen plain letters fit but fewer
                     // multi-byte ones do.
-                    if (Encoding.UTF8.GetByteCount(names_[i]) > MaxNameBytes) {
+                    if (Encoding.UTF8.GetByteCount(trimmed[i]) > MaxNameBytes) {
                         MessageBox.Show(this, "Player " + (i + 1) + "'s name is too long: up to " + MaxNameBytes
                             + " letters (fewer with accents or symbols).");
                         names[i].Focus();
@@ -150,7 +150,7 @@ namespace WelvaVel {
                 try {
                     // chosen is saved as-is, empty entries included, so "a,,b" style gaps keep
                     // their slot positions; a throwing save keeps the dialog open.
-                    save(string.Join(",", chosen), names_);
+                    save(string.Join(",", chosen), trimmed);
                     DialogResult = DialogResult.OK;
                     Close();
                 } catch (Exception ex) {
@@ -318,15 +318,15 @@ namespace WelvaVel {
         public static bool Apply(ControllerPreview preview, Joysticks.Device device, Joysticks.JoyInfoEx info) {
             Func<int, bool> button = n => (info.Buttons & (1u << n)) != 0;
             uint pov = info.Pov;
-            // The hat reports hundredths of a degree, with 65535 meaning centred, so "centred"
-            // here is true only when a direction is held.
-            bool centred = pov != 65535u && pov <= 36000;
+            // The hat reports hundredths of a degree, with 65535 meaning centred, so "held" is true
+            // only when a direction is held.
+            bool held = pov != 65535u && pov <= 36000;
             // The ranges overlap at the diagonals, e.g. 4500 sets both Up and Right, and 31500
             // sets both Up and Left.
-            preview.PadUp = centred && (pov >= 31500 || pov <= 4500);
-            preview.PadRight = centred && pov >= 4500 && pov <= 13500;
-            preview.PadDown = centred && pov >= 13500 && pov <= 22500;
-            preview.PadLeft = centred && pov >= 22500 && pov <= 31500;
+            preview.PadUp = held && (pov >= 31500 || pov <= 4500);
+            preview.PadRight = held && pov >= 4500 && pov <= 13500;
+            preview.PadDown = held && pov >= 13500 && pov <= 22500;
+            preview.PadLeft = held && pov >= 22500 && pov <= 31500;
             preview.LX = Axis(info.X);
             preview.LY = Axis(info.Y);
 

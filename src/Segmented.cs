@@ -108,7 +108,7 @@ namespace WelvaVel
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // The half-pixel offset puts the 1 px border on pixel centres, so it stays crisp.
             RectangleF track = new RectangleF(0.5f, 0.5f, Width - 1, Height - 1);
-            Dark.FillRounded(g, Color.FromArgb(14, 15, 19), track, track.Height / 2);
+            Dark.FillRounded(g, Dark.Back, track, track.Height / 2);
             using (GraphicsPath p = Dark.RoundedRect(track, track.Height / 2))
                 using (Pen pen = new Pen(Dark.Border)) g.DrawPath(pen, p);
 
@@ -161,7 +161,7 @@ namespace WelvaVel
             Dark.PaintUnder(this, g);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             RectangleF track = new RectangleF(0.5f, 0.5f, Width - 1, Height - 1);
-            Dark.FillRounded(g, Color.FromArgb(14, 15, 19), track, track.Height / 2);
+            Dark.FillRounded(g, Dark.Back, track, track.Height / 2);
             using (GraphicsPath p = Dark.RoundedRect(track, track.Height / 2))
                 using (Pen pen = new Pen(Dark.Border)) g.DrawPath(pen, p);
 
@@ -318,15 +318,15 @@ namespace WelvaVel
             // below it.
             if (Meter) { Value.SetBounds(x, 4, w, 20); Bar.SetBounds(x + 30, 28, w - 30, 8); return; }
             // Centres the drop-down in the row, leaving out the 1 px divider.
-            int boxH = (Height - 1 - First.Height) / 2;
+            int boxTop = (Height - 1 - First.Height) / 2;
             if (Two)
             {
                 // After a 6 px gap the first box gets 55%. With w = 306 that gives 165 and 135.
-                int two = (w - 6) * 55 / 100;
-                First.SetBounds(x, boxH, two, First.Height);
-                Second.SetBounds(x + two + 6, boxH, w - two - 6, Second.Height);
+                int firstWidth = (w - 6) * 55 / 100;
+                First.SetBounds(x, boxTop, firstWidth, First.Height);
+                Second.SetBounds(x + firstWidth + 6, boxTop, w - firstWidth - 6, Second.Height);
             }
-            else First.SetBounds(x, boxH, w, First.Height);
+            else First.SetBounds(x, boxTop, w, First.Height);
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -352,16 +352,16 @@ namespace WelvaVel
     internal static string ActionOf(string line, out string source)
     {
       source = null;
-      string noBang = line;
+      string text = line;
       // Both '#' and ';' start a comment; anything after either is ignored, including inside a
       // value.
-      int hash = noBang.IndexOfAny(new[] { '#', ';' });
-      if (hash >= 0) noBang = noBang.Substring(0, hash);
-      int eq = noBang.IndexOf('=');
+      int hash = text.IndexOfAny(new[] { '#', ';' });
+      if (hash >= 0) text = text.Substring(0, hash);
+      int eq = text.IndexOf('=');
       // An '=' at position 0 means an empty key, which is treated like no key at all.
       if (eq <= 0) return null;
-      source = noBang.Substring(eq + 1).Trim();
-      return noBang.Substring(0, eq).Trim();
+      source = text.Substring(eq + 1).Trim();
+      return text.Substring(0, eq).Trim();
     }
 
     private static bool IsJoystickSource(string source)
