@@ -143,7 +143,7 @@ EXPORT void *GetModuleHandleA(const char *name) { (void)name; return NULL; }
 EXPORT void *GetProcAddress(void *module, const char *name) { (void)module; (void)name; return NULL; }
 
 /* ---- user32 ---- */
-typedef struct { /* the launcher's DevMode (src/LoaderForm.5.cs), field for field: DEVMODEW */
+typedef struct { /* the launcher's DevMode (src/LoaderForm.Handlers.cs), field for field: DEVMODEW */
     u16 DeviceName[32];
     unsigned short SpecVersion, DriverVersion, Size, DriverExtra;
     uint32_t Fields;
