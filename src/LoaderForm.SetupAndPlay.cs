@@ -107,6 +107,7 @@ namespace WelvaVel {
             string staging = Path.Combine(root, "setup.partial");
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
             try {
+                Directory.CreateDirectory(staging);
                 int converted = 0, copied = 0;
                 foreach (var pair in files) {
                     if (File.Exists(Path.Combine(root, pair.Key))) continue;

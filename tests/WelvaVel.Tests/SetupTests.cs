@@ -91,6 +91,10 @@ namespace WelvaVel.Tests
             using (var l = new Launcher())
             {
                 Dump.SetUp(l);
+                string again = Dump.SetUp(l);
+                Assert.Contains("Converted 0 and copied 0 file(s); kept 13 already there.", again);
+                Assert.Contains("Set up is done. Press Play.", again);
+                Assert.Empty(l.Messages);
                 File.WriteAllText(Dump.Converted(Path.Combine("cpk", "Data.cpk")), "kept");
                 File.Delete(Dump.Converted(Path.Combine("cpk", "DataPS4PRO.cpk")));
                 string log = Dump.SetUp(l);
